@@ -38,7 +38,21 @@ namespace XZoneHost
             }
 
             string message = string.Empty;
-            Result result = command.Execute(new ExternalCommandData(new UIApplication(app)), ref message, new ElementSet());
+            Result result;
+            try
+            {
+                result = command.Execute(new ExternalCommandData(new UIApplication(app)), ref message, new ElementSet());
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                // Revit takes a cancelled pick from a command as Cancelled, any other exception as Failed
+                result = Result.Cancelled;
+            }
+            catch (Exception ex)
+            {
+                result = Result.Failed;
+                message = ex.Message;
+            }
             Console.WriteLine("Result: " + result + (string.IsNullOrEmpty(message) ? "" : " (" + message + ")"));
 
             if (args.Length > 2)

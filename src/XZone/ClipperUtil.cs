@@ -33,10 +33,12 @@ namespace XZone
             Paths64 solution = new Paths64();
             clipperOffset.Execute(offsetMm * UnitsPerMm, solution);
 
-            if (solution.Count != 1) { return false; }
+            if (solution.Count == 0) { return false; }
 
+            // a boundary with holes gives one path each: the outer one has the largest area
+            Path64 outer = solution.OrderByDescending(path => System.Math.Abs(Clipper.Area(path))).First();
             List<XYZ> points = new List<XYZ>();
-            foreach (Point64 p in solution[0])
+            foreach (Point64 p in outer)
             {
                 XYZ point = new XYZ(p.X / Scale, p.Y / Scale, elevation);
                 if (points.Count == 0 || points[points.Count - 1].DistanceTo(point) >= shortCurveTolerance)

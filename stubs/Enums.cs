@@ -31,19 +31,19 @@ public enum BuiltInCategory
 public enum BuiltInParameter
 {
     INVALID = -1,
-    ALL_MODEL_MARK = -1001203, ROOM_NAME = -1006900, ROOM_NUMBER = -1006901, ROOM_AREA = -1006902,
+    ROOM_NAME = -1006900, ROOM_NUMBER = -1006901,
     LEVEL_ELEV = -1007102, ALL_MODEL_INSTANCE_COMMENTS = -1010106,
 }
 
-public enum StorageType { None, Integer, Double, String, ElementId }
-public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
-public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, DraftingView, Legend, EngineeringPlan, AreaPlan, Section }
-public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic }
-public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-public enum GraphicsStyleType { Projection, Cut }
-public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
+public enum StorageType { Integer = 1, Double, String, ElementId }
+public enum CategoryType { Model = 1, Annotation }
+public enum ViewType { FloorPlan = 1, CeilingPlan = 2, ThreeD = 4, EngineeringPlan = 115, AreaPlan = 116 }
+public enum DisplayStyle { Wireframe = 1, HLR, Shading }
+public enum ViewDetailLevel { Undefined, Fine = 3 }
+public enum GraphicsStyleType { Projection }
+public enum SpatialElementBoundaryLocation { Finish, Center }
 public enum SpatialElementType { Room = 1, Area = 2, Space = 3 }
-public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
-public enum LinkedFileStatus { Invalid, NotFound, Unloaded, Loaded, InClosedWorkset, LocallyUnloaded }
-public enum CheckoutStatus { OwnedByCurrentUser, OwnedByOtherUser, NotOwned }
-public enum ModelUpdatesStatus { CurrentWithCentral, UpdatedInCentral, DeletedInCentral, NotYetInCentral }
+public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+public enum LinkedFileStatus { NotFound = 1, Unloaded, Loaded }
+public enum CheckoutStatus { OwnedByOtherUser = 1, NotOwned }
+public enum ModelUpdatesStatus { CurrentWithCentral, UpdatedInCentral, DeletedInCentral }

@@ -65,7 +65,6 @@ public abstract class ElementFilter
     protected ElementFilter(bool inverted) { Inverted = inverted; }
     public bool Inverted { get; }
     public virtual bool PassesFilter(Element element) => element != null && Test(element) != Inverted;
-    public bool PassesFilter(Document document, ElementId id) => document?.GetElement(id) is Element e && PassesFilter(e);
     internal abstract bool Test(Element e);
     internal static Outline Box(Element e) => e.get_BoundingBox(null) is BoundingBoxXYZ b ? new Outline(b.Min, b.Max) : null;
     internal static List<T> List<T>(ICollection<T> c) => c != null && c.Count > 0 && !c.Contains(default) ? c.ToList() : throw new RX.ArgumentException("The input collection is empty or contains null.");
@@ -90,7 +89,6 @@ public class ElementClassFilter : ElementFilter
 
 public class ElementCategoryFilter : ElementFilter
 {
-    public ElementCategoryFilter(BuiltInCategory category, bool inverted = false) : this(new ElementId(category), inverted) { }
     public ElementCategoryFilter(ElementId categoryId, bool inverted = false) : base(inverted) { CategoryId = categoryId; }
     public ElementId CategoryId { get; }
     internal override bool Test(Element e) => e.Category?.Id.Value == CategoryId.Value;
@@ -143,7 +141,6 @@ public class LogicalOrFilter : ElementLogicalFilter
 public class BoundingBoxIsInsideFilter : ElementFilter
 {
     readonly Outline outline;
-    public BoundingBoxIsInsideFilter(Outline outline, bool inverted = false) : this(outline, 0, inverted) { }
     public BoundingBoxIsInsideFilter(Outline outline, double tolerance, bool inverted = false) : base(inverted)
     {
         this.outline = outline ?? throw new RX.ArgumentNullException("outline");
@@ -156,7 +153,6 @@ public class BoundingBoxIsInsideFilter : ElementFilter
 public class BoundingBoxIntersectsFilter : ElementFilter
 {
     readonly Outline outline;
-    public BoundingBoxIntersectsFilter(Outline outline, bool inverted = false) : this(outline, 0, inverted) { }
     public BoundingBoxIntersectsFilter(Outline outline, double tolerance, bool inverted = false) : base(inverted)
     {
         this.outline = outline ?? throw new RX.ArgumentNullException("outline");
@@ -169,7 +165,6 @@ public class BoundingBoxIntersectsFilter : ElementFilter
 public class ElementParameterFilter : ElementFilter
 {
     readonly List<FilterRule> rules;
-    public ElementParameterFilter(FilterRule rule, bool inverted = false) : this(new[] { rule }, inverted) { }
     public ElementParameterFilter(IList<FilterRule> rules, bool inverted = false) : base(inverted) { this.rules = List(rules); }
     public IList<FilterRule> GetRules() => rules.ToList();
     internal override bool Test(Element e) => rules.All(r => r.ElementPasses(e));
@@ -258,34 +253,12 @@ public class FilterElementIdRule : FilterNumericValueRule
     public override bool ElementPasses(Element element) => Passes(element, StorageType.ElementId, RuleValue.Value, 0);
 }
 
-public class FilterInverseRule : FilterRule
-{
-    readonly FilterRule inner;
-    public FilterInverseRule(FilterRule innerRule) { inner = innerRule ?? throw new RX.ArgumentNullException("innerRule"); }
-    public FilterRule GetInnerRule() => inner;
-    public override ElementId GetRuleParameter() => inner.GetRuleParameter();
-    internal override Parameter Find(Element e) => inner.Find(e);
-    public override bool ElementPasses(Element element) => Find(element) != null && !inner.ElementPasses(element);
-}
-
 public abstract class FilterStringRuleEvaluator
 {
     internal abstract bool Eval(string v, string r);
     internal static int Cmp(string a, string b) => string.Compare(a, b, StringComparison.OrdinalIgnoreCase);
 }
 public class FilterStringEquals : FilterStringRuleEvaluator { internal override bool Eval(string v, string r) => Cmp(v, r) == 0; }
-public class FilterStringContains : FilterStringRuleEvaluator { internal override bool Eval(string v, string r) => v.IndexOf(r, StringComparison.OrdinalIgnoreCase) >= 0; }
-public class FilterStringBeginsWith : FilterStringRuleEvaluator { internal override bool Eval(string v, string r) => v.StartsWith(r, StringComparison.OrdinalIgnoreCase); }
-public class FilterStringEndsWith : FilterStringRuleEvaluator { internal override bool Eval(string v, string r) => v.EndsWith(r, StringComparison.OrdinalIgnoreCase); }
-public class FilterStringGreater : FilterStringRuleEvaluator { internal override bool Eval(string v, string r) => Cmp(v, r) > 0; }
-public class FilterStringGreaterOrEqual : FilterStringRuleEvaluator { internal override bool Eval(string v, string r) => Cmp(v, r) >= 0; }
-public class FilterStringLess : FilterStringRuleEvaluator { internal override bool Eval(string v, string r) => Cmp(v, r) < 0; }
-public class FilterStringLessOrEqual : FilterStringRuleEvaluator { internal override bool Eval(string v, string r) => Cmp(v, r) <= 0; }
 
 public abstract class FilterNumericRuleEvaluator { internal abstract bool Is(int cmp); }
-public class FilterNumericEquals : FilterNumericRuleEvaluator { internal override bool Is(int c) => c == 0; }
-public class FilterNumericGreater : FilterNumericRuleEvaluator { internal override bool Is(int c) => c > 0; }
-public class FilterNumericGreaterOrEqual : FilterNumericRuleEvaluator { internal override bool Is(int c) => c >= 0; }
-public class FilterNumericLess : FilterNumericRuleEvaluator { internal override bool Is(int c) => c < 0; }
-public class FilterNumericLessOrEqual : FilterNumericRuleEvaluator { internal override bool Is(int c) => c <= 0; }
 

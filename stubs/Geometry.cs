@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB;
 
 public class XYZ
 {
-    public XYZ() { }
     public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
     public double X { get; }
     public double Y { get; }
@@ -27,7 +26,6 @@ public class XYZ
     public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
     public static XYZ operator -(XYZ a) => a.Negate();
     public static XYZ operator *(XYZ a, double v) => a.Multiply(v);
-    public static XYZ operator *(double v, XYZ a) => a.Multiply(v);
     public static XYZ operator /(XYZ a, double v) => a.Divide(v);
     public double DotProduct(XYZ s) => X * s.X + Y * s.Y + Z * s.Z;
     public XYZ CrossProduct(XYZ s) => new XYZ(Y * s.Z - Z * s.Y, Z * s.X - X * s.Z, X * s.Y - Y * s.X);
@@ -42,7 +40,6 @@ public class XYZ
 
 public class UV
 {
-    public UV() { }
     public UV(double u, double v) { U = u; V = v; }
     public double U { get; }
     public double V { get; }
@@ -120,7 +117,6 @@ public class Line : Curve
         return new Line(endpoint1, endpoint2);
     }
     public XYZ Direction => (p1 - p0).Normalize();
-    public XYZ Origin => p0;
     public override double Length => p0.DistanceTo(p1);
     public override XYZ GetEndPoint(int index) => index == 0 ? p0 : index == 1 ? p1 : throw new RX.ArgumentException("index must be 0 or 1.");
     public override IList<XYZ> Tessellate() => new List<XYZ> { p0, p1 };
@@ -147,8 +143,6 @@ public class Arc : Curve
         double a = Math.Atan2(e.DotProduct(yd), e.DotProduct(xd));
         return new Arc(center, radius, xd, yd, a <= 0 ? a + 2 * Math.PI : a);
     }
-    public XYZ Center => c;
-    public double Radius => r;
     public override double Length => r * sweep;
     public override XYZ GetEndPoint(int index) => index == 0 || index == 1 ? At(index) : throw new RX.ArgumentException("index must be 0 or 1.");
     public override IList<XYZ> Tessellate()
@@ -227,8 +221,6 @@ public class CurveLoop : IEnumerable<Curve>
 public class CurveArray : IEnumerable
 {
     readonly List<Curve> items = new();
-    public int Size => items.Count;
-    public Curve this[int index] => items[index];
     public void Append(Curve item) => items.Add(item);
     public IEnumerator GetEnumerator() => items.GetEnumerator();
 }
@@ -236,8 +228,6 @@ public class CurveArray : IEnumerable
 public class CurveArrArray : IEnumerable
 {
     readonly List<CurveArray> items = new();
-    public int Size => items.Count;
-    public CurveArray this[int index] => items[index];
     public void Append(CurveArray item) => items.Add(item);
     public IEnumerator GetEnumerator() => items.GetEnumerator();
 }
@@ -255,7 +245,6 @@ public class Outline
     public XYZ MinimumPoint { get; set; }
     public XYZ MaximumPoint { get; set; }
     static bool Le(XYZ a, XYZ b, double tol) => a.X <= b.X + tol && a.Y <= b.Y + tol && a.Z <= b.Z + tol;
-    public bool Contains(XYZ point, double tolerance) => Le(MinimumPoint, point, tolerance) && Le(point, MaximumPoint, tolerance);
     public bool ContainsOtherOutline(Outline otherOutline, double tolerance) =>
         Le(MinimumPoint, otherOutline.MinimumPoint, tolerance) && Le(otherOutline.MaximumPoint, MaximumPoint, tolerance);
     public bool Intersects(Outline outline, double tolerance) =>
@@ -281,12 +270,8 @@ public class GeometryInstance : GeometryObject
     public GeometryElement GetSymbolGeometry(Transform transform) => symbol.GetTransformed(transform);
 }
 
-public class Edge : GeometryObject
-{
-    readonly Curve curve;
-    internal Edge(Curve c) { curve = c; }
-    public XYZ Evaluate(double param) => curve.Evaluate(param, true);
-}
+// nothing in the model hands out edges (the add-in names Edge in XUtils.IsHorizontal alone)
+public abstract class Edge : GeometryObject { public abstract XYZ Evaluate(double param); }
 
 public abstract class Face : GeometryObject
 {
@@ -299,11 +284,10 @@ public class PlanarFace : Face
 {
     internal PlanarFace(XYZ normal, IEnumerable<CurveLoop> loops)
     {
-        FaceNormal = normal; Loops = loops.ToList(); Origin = Loops[0].First().GetEndPoint(0);
+        FaceNormal = normal; Loops = loops.ToList();
         Area = Loops.Sum(l => GeomUtil.AreaVec(l).DotProduct(normal));
     }
     public XYZ FaceNormal { get; }
-    public XYZ Origin { get; }
 }
 
 public class CylindricalFace : Face
@@ -315,29 +299,18 @@ public class FaceArray : IEnumerable
 {
     readonly List<Face> items;
     internal FaceArray(IEnumerable<Face> faces) { items = faces.ToList(); }
-    public int Size => items.Count;
     public Face this[int index] => items[index];
-    public IEnumerator GetEnumerator() => items.GetEnumerator();
-}
-
-public class EdgeArray : IEnumerable
-{
-    readonly List<Edge> items;
-    internal EdgeArray(IEnumerable<Edge> edges) { items = edges.ToList(); }
-    public int Size => items.Count;
-    public Edge this[int index] => items[index];
     public IEnumerator GetEnumerator() => items.GetEnumerator();
 }
 
 public class Solid : GeometryObject
 {
     internal List<GeomLump> Lumps;
-    FaceArray faces; EdgeArray edges;
+    FaceArray faces;
     internal Solid(List<GeomLump> lumps) { Lumps = lumps; }
-    internal void Set(List<GeomLump> lumps) { Lumps = lumps; faces = null; edges = null; }
+    internal void Set(List<GeomLump> lumps) { Lumps = lumps; faces = null; }
     public double Volume => Lumps.Sum(l => l.Volume);
     public FaceArray Faces => faces ??= new FaceArray(Lumps.SelectMany(l => l.Faces()));
-    public EdgeArray Edges => edges ??= new EdgeArray(Lumps.SelectMany(l => l.Edges()));
     public BoundingBoxXYZ GetBoundingBox()
     {
         var p = Lumps.SelectMany(l => l.Loops.SelectMany(c => c).SelectMany(c => c.Extremes()).SelectMany(q => new[] { q, q + l.D })).ToList();
@@ -378,17 +351,6 @@ internal class GeomLump
             var t = Enumerable.Range(0, 257).Select(i => c.Evaluate(i / 256.0, true)).ToList();
             var k = Enumerable.Range(0, 256).Select(i => t[i + 1] - t[i]).ToList();
             yield return new CylindricalFace(loop, k.Sum(q => q.CrossProduct(D).GetLength()) * c.Length / k.Sum(q => q.GetLength()));
-        }
-    }
-    internal IEnumerable<Edge> Edges()
-    {
-        var up = Transform.CreateTranslation(D);
-        foreach (var c in Loops.SelectMany(l => l))
-        {
-            yield return new Edge(c);
-            if (D.IsZeroLength()) continue;
-            yield return new Edge(c.CreateTransformed(up));
-            yield return new Edge(Line.CreateBound(c.GetEndPoint(0), c.GetEndPoint(0) + D));
         }
     }
 }
@@ -485,10 +447,8 @@ internal static class GeomUtil
     internal static List<GeomLump> Boolean(Solid a, Solid b, BooleanOperationsType type)
     {
         if (a.Lumps.Count == 0 || b.Lumps.Count == 0 || Apart(a, b))
-            return type == BooleanOperationsType.Union ? a.Lumps.Concat(b.Lumps).ToList()
-                : type == BooleanOperationsType.Difference ? a.Lumps.ToList() : new();
-        Func<bool, bool, bool> f = type == BooleanOperationsType.Union ? (x, y) => x || y
-            : type == BooleanOperationsType.Difference ? (x, y) => x && !y : (x, y) => x && y;
+            return type == BooleanOperationsType.Union ? a.Lumps.Concat(b.Lumps).ToList() : a.Lumps.ToList();
+        Func<bool, bool, bool> f = type == BooleanOperationsType.Union ? (x, y) => x || y : (x, y) => x && !y;
         var all = a.Lumps.Concat(b.Lumps).ToList();
         GeomLump e0 = all[0];
         XYZ n = e0.N, o = e0.Loops[0].First().GetEndPoint(0);
@@ -533,12 +493,10 @@ public static class GeometryCreationUtilities
 
 public class SolidOptions
 {
-    public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { MaterialId = materialId; GraphicsStyleId = graphicsStyleId; }
-    public ElementId MaterialId { get; set; }
-    public ElementId GraphicsStyleId { get; set; }
+    public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { }
 }
 
-public enum BooleanOperationsType { Union = 0, Difference = 1, Intersect = 2 }
+public enum BooleanOperationsType { Union = 0, Difference = 1 }
 
 public static class BooleanOperationsUtils
 {

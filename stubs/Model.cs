@@ -51,7 +51,6 @@ public class Document
 
     public Application Application { get; }
     public string PathName { get; private set; }
-    public string Title => Path.GetFileNameWithoutExtension(PathName);
     public bool IsLinked { get; }
     public bool IsReadOnly => false;
     public bool IsWorkshared => false;
@@ -134,12 +133,10 @@ public class Transaction : IDisposable
 {
     readonly Document doc;
     TransactionStatus status;
-    public Transaction(Document document) : this(document, "") { }
     public Transaction(Document document, string name) { doc = document ?? throw new RX.ArgumentNullException("document"); }
     public TransactionStatus Start() => status = doc.Open(this, status, 0);
     public TransactionStatus Commit() => status = doc.Close(this, true);
     public TransactionStatus RollBack() => status = doc.Close(this, false);
-    public TransactionStatus GetStatus() => status;
     public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
 }
 
@@ -151,7 +148,6 @@ public class SubTransaction : IDisposable
     public TransactionStatus Start() => status = doc.Open(this, status, 1);
     public TransactionStatus Commit() => status = doc.Close(this, true);
     public TransactionStatus RollBack() => status = doc.Close(this, false);
-    public TransactionStatus GetStatus() => status;
     public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
 }
 
@@ -159,13 +155,11 @@ public class TransactionGroup : IDisposable
 {
     readonly Document doc;
     TransactionStatus status;
-    public TransactionGroup(Document document) : this(document, "") { }
     public TransactionGroup(Document document, string name) { doc = document ?? throw new RX.ArgumentNullException("document"); }
     public TransactionStatus Start() => status = doc.Open(this, status, 0);
     public TransactionStatus Commit() => status = doc.Close(this, true);
     public TransactionStatus Assimilate() => Commit();
     public TransactionStatus RollBack() => status = doc.Close(this, false);
-    public TransactionStatus GetStatus() => status;
     public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
 }
 
@@ -231,15 +225,13 @@ public class Category
         set { ElementId old = MaterialId; doc.Modified(() => MaterialId = old); MaterialId = value?.Id ?? ElementId.InvalidElementId; }
     }
     public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => styles.TryGetValue(graphicsStyleType, out GraphicsStyle s) ? s
-        : styles[graphicsStyleType] = doc.Put(new GraphicsStyle(this, graphicsStyleType), doc.NextId());
+        : styles[graphicsStyleType] = doc.Put(new GraphicsStyle(this), doc.NextId());
     public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.Get(categoryId);
-    public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
 }
 
 public class CategorySet : IEnumerable<Category>
 {
     readonly List<Category> list = new();
-    public int Size => list.Count;
     public bool IsEmpty => list.Count == 0;
     public bool Contains(Category item) => item != null && list.Any(c => c.Id == item.Id);
     public bool Insert(Category item)
@@ -257,7 +249,6 @@ public class CategoryNameMap : IEnumerable<Category>
     readonly List<Category> list;
     internal CategoryNameMap(List<Category> list) { this.list = list.ToList(); }
     public bool Contains(string key) => list.Any(c => c.Name == key);
-    public Category get_Item(string key) => list.FirstOrDefault(c => c.Name == key);
     public IEnumerator<Category> GetEnumerator() => list.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

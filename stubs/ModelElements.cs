@@ -52,7 +52,6 @@ public partial class Element
 
 public class ElementType : Element { }
 public class FamilySymbol : ElementType { }
-public class Wall : Element { }
 public class AreaScheme : Element { }
 public class MEPSystem : Element { }
 public class DesignOption : Element { public bool IsPrimary => true; }
@@ -71,9 +70,8 @@ public class Material : Element
 
 public class GraphicsStyle : Element
 {
-    internal GraphicsStyle(Category category, GraphicsStyleType type) { GraphicsStyleCategory = category; GraphicsStyleType = type; }
+    internal GraphicsStyle(Category category) { GraphicsStyleCategory = category; }
     public Category GraphicsStyleCategory { get; }
-    public GraphicsStyleType GraphicsStyleType { get; }
     public override string Name { get => GraphicsStyleCategory.Name; set { } }
 }
 
@@ -108,7 +106,8 @@ public class View3D : View
     public bool IsSectionBoxActive { get; internal set; }
 }
 
-public class ViewSchedule : View { internal ViewSchedule() : base(ViewType.Schedule) { } }
+// nothing creates one: the model file holds no schedules
+public class ViewSchedule : View { ViewSchedule() : base(default) { } }
 
 public class Options
 {
@@ -146,13 +145,11 @@ public class SpatialElement : Element
     public override Location Location => Area > 0 && Point != null ? new LocationPoint(new XYZ(Point.X, Point.Y, BaseZ)) : null;
 
     internal override IEnumerable<InternalDefinition> BuiltIns() => base.BuiltIns().Concat(new[]
-        { D(BuiltInParameter.ROOM_NAME), D(BuiltInParameter.ROOM_NUMBER), D(BuiltInParameter.ROOM_AREA) });
-    internal override object Computed(InternalDefinition d) =>
-        d.Bip == BuiltInParameter.ROOM_AREA ? Area : null;
+        { D(BuiltInParameter.ROOM_NAME), D(BuiltInParameter.ROOM_NUMBER) });
 
     internal List<CurveLoop> Boundary() => Area > 0 ? Loops(Pts, BaseZ) : new List<CurveLoop>();
     public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) =>
-        Boundary().Select(l => (IList<BoundarySegment>)l.Select(c => new BoundarySegment(c)).ToList()).ToList();
+        Boundary().Select(l => (IList<BoundarySegment>)l.Select(c => new BoundarySegment()).ToList()).ToList();
     public override BoundingBoxXYZ get_BoundingBox(View view) => Area <= 0 ? null
         : new BoundingBoxXYZ { Min = new XYZ(Pts[0].Min(q => q.X), Pts[0].Min(q => q.Y), BaseZ), Max = new XYZ(Pts[0].Max(q => q.X), Pts[0].Max(q => q.Y), BaseZ + Height) };
     internal GeometryElement Shell() => Area > 0 && Height > 0 ? Geo(Extrude(Pts, BaseZ, Height)) : null;
@@ -164,7 +161,7 @@ public class Area : SpatialElement
     public override GeometryElement get_Geometry(Options options) => null;
 }
 
-public class BoundarySegment { readonly Curve curve; internal BoundarySegment(Curve curve) { this.curve = curve; } public Curve GetCurve() => curve; }
+public class BoundarySegment { internal BoundarySegment() { } }
 
 public class SpatialElementBoundaryOptions
 {

@@ -17,7 +17,7 @@ internal static class ModelFile
 {
     const double MM = 304.8;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    static readonly Type[] Classes = { typeof(FamilyInstance), typeof(Wall), typeof(Floor), typeof(DirectShape), typeof(BuildingPad), typeof(Element) };
+    static readonly Type[] Classes = { typeof(FamilyInstance), typeof(Floor), typeof(DirectShape), typeof(BuildingPad), typeof(Element) };
 
     static string A(XElement x, string name) => (string)x.Attribute(name);
     static bool Yes(XElement x, string name) => A(x, name) == "true";
@@ -180,33 +180,21 @@ internal static class ModelFile
         return e;
     }
 
-    // evaluator names: the evaluator class name without FilterString / FilterNumeric, lower case (equals, contains, greaterorequal, ...), or notequals
+    // a rule: a text parameter that equals the value (case-insensitive), the one evaluator the stand-in keeps
     static FilterRule Rule(Document doc, XElement r)
     {
-        string param = A(r, "param"), ev = (A(r, "evaluator") ?? "equals").ToLowerInvariant(), value = A(r, "value") ?? "";
+        string param = A(r, "param");
         var pid = Enum.TryParse(param, out BuiltInParameter bip) ? new ElementId(bip) : Id(param);
         InternalDefinition def = Def(doc, pid) ?? throw new FormatException("Unknown rule parameter " + param);
-        bool text = def.Storage == StorageType.String;
-        object evaluator = Activator.CreateInstance(typeof(Element).Assembly.GetTypes().First(t => string.Equals(t.Name,
-            (text ? "FilterString" : "FilterNumeric") + (ev == "notequals" ? "equals" : ev), StringComparison.OrdinalIgnoreCase)));
-        var provider = new ParameterValueProvider(pid);
-        object v = Value(def, value);
-        FilterRule rule = text ? new FilterStringRule(provider, (FilterStringRuleEvaluator)evaluator, value)
-            : v is double d ? new FilterDoubleRule(provider, (FilterNumericRuleEvaluator)evaluator, d, 1e-6)
-            : v is int i ? new FilterIntegerRule(provider, (FilterNumericRuleEvaluator)evaluator, i) : new FilterElementIdRule(provider, (FilterNumericRuleEvaluator)evaluator, (ElementId)v);
-        return ev == "notequals" ? new FilterInverseRule(rule) : rule;
+        if (def.Storage != StorageType.String || (A(r, "evaluator") ?? "equals") != "equals") throw new FormatException("Only text rules that equal a value are read: " + param);
+        return new FilterStringRule(new ParameterValueProvider(pid), new FilterStringEquals(), A(r, "value") ?? "");
     }
 
-    static XElement SaveRule(Document doc, FilterRule rule)
+    static XElement SaveRule(FilterRule rule)
     {
-        FilterRule r = rule is FilterInverseRule inv ? inv.GetInnerRule() : rule;
-        ElementId pid = r.GetRuleParameter();
-        string ev = rule is FilterInverseRule ? "notequals" : (r is FilterStringRule sr ? sr.GetEvaluator().GetType().Name.Substring(12)
-            : ((FilterNumericValueRule)r).GetEvaluator().GetType().Name.Substring(13)).ToLowerInvariant();
-        string value = r is FilterStringRule s ? s.RuleString : r is FilterDoubleRule d ? G(d.RuleValue * Scale(Def(doc, pid)?.Spec ?? SpecTypeId.Number))
-            : r is FilterIntegerRule i ? i.RuleValue.ToString(Inv) : ((FilterElementIdRule)r).RuleValue.Value.ToString(Inv);
+        ElementId pid = rule.GetRuleParameter();
         return new XElement("Rule", X("param", pid.Value < 0 ? ((BuiltInParameter)pid.Value).ToString() : pid.Value.ToString(Inv)),
-            X("evaluator", ev), X("value", value));
+            X("evaluator", "equals"), X("value", ((FilterStringRule)rule).RuleString));
     }
 
     internal static void Save(Document doc, string path)
@@ -258,13 +246,13 @@ internal static class ModelFile
                 var rules = new List<FilterRule>();
                 void Collect(ElementFilter ef) { if (ef is ElementLogicalFilter lf) lf.GetFilters().ToList().ForEach(Collect); else if (ef is ElementParameterFilter pf) rules.AddRange(pf.GetRules()); }
                 Collect(f.Filter);
-                return new XElement("Filter", X("categories", string.Join(",", f.Categories.Select(CatName))), rules.Select(r => SaveRule(doc, r)));
+                return new XElement("Filter", X("categories", string.Join(",", f.Categories.Select(CatName))), rules.Select(SaveRule));
             case RevitLinkInstance li:
                 string file = li.Linked == null ? li.File : Uri.UnescapeDataString(new Uri(dir + Path.DirectorySeparatorChar).MakeRelativeUri(new Uri(li.Linked.PathName)).ToString());
                 return new XElement("Link", X("file", file), X("origin", P(li.Placement.Origin)),
                     X("rotation", G(Math.Atan2(li.Placement.BasisX.Y, li.Placement.BasisX.X) * 180 / Math.PI)));
             case View v:
-                return v is ViewSchedule ? null : new XElement("View", X("type", v.ViewType), X("style", v.DisplayStyle), Flag("template", v.IsTemplate),
+                return new XElement("View", X("type", v.ViewType), X("style", v.DisplayStyle), Flag("template", v.IsTemplate),
                     Flag("annotationsHidden", v.AreAnnotationCategoriesHidden), Flag("sectionBox", v is View3D v3 && v3.IsSectionBoxActive),
                     X("hidden", string.Join(",", v.Hidden.Select(h => CatName(new ElementId(h))))));
             case FilledRegion fr:

@@ -10,11 +10,7 @@ namespace Autodesk.Revit.Exceptions
     public class ArgumentNullException : ArgumentException { public ArgumentNullException(string name) : base("The argument is null: " + name) { } }
     public class ArgumentOutOfRangeException : ArgumentException { public ArgumentOutOfRangeException(string name) : base("The argument is out of range: " + name) { } }
     public class InvalidOperationException : ApplicationException { public InvalidOperationException(string message) : base(message) { } }
-    public class OperationCanceledException : ApplicationException
-    {
-        public OperationCanceledException() : base("The user aborted the pick operation.") { }
-        public OperationCanceledException(string message) : base(message) { }
-    }
+    public class OperationCanceledException : ApplicationException { public OperationCanceledException(string message) : base(message) { } }
 }
 
 namespace Autodesk.Revit.ApplicationServices
@@ -62,7 +58,6 @@ namespace Autodesk.Revit.DB.Architecture
 
     public class SiteSubRegion
     {
-        internal SiteSubRegion() { }
         public IList<CurveLoop> GetBoundary() => new List<CurveLoop>();
     }
 

@@ -22,7 +22,6 @@ public class InternalDefinition : Definition
     internal bool ReadOnly, Varies;
     internal StorageType Storage => Spec == SpecTypeId.String.Text ? StorageType.String : Spec == SpecTypeId.Boolean.YesNo || Spec == SpecTypeId.Int.Integer
         ? StorageType.Integer : Spec.Empty() ? StorageType.ElementId : StorageType.Double;
-    public BuiltInParameter BuiltInParameter => Bip;
     public ElementId Id => Owner?.Id ?? new ElementId(Bip);
     public bool VariesAcrossGroups => Varies;
 
@@ -37,9 +36,8 @@ public class InternalDefinition : Definition
 
     static readonly Dictionary<BuiltInParameter, InternalDefinition> builtIns = new[]
     {
-        B(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "Comments", SpecTypeId.String.Text), B(BuiltInParameter.ALL_MODEL_MARK, "Mark", SpecTypeId.String.Text),
+        B(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "Comments", SpecTypeId.String.Text),
         B(BuiltInParameter.ROOM_NAME, "Name", SpecTypeId.String.Text), B(BuiltInParameter.ROOM_NUMBER, "Number", SpecTypeId.String.Text),
-        B(BuiltInParameter.ROOM_AREA, "Area", SpecTypeId.Area, true),
         B(BuiltInParameter.LEVEL_ELEV, "Elevation", SpecTypeId.Length),
     }.ToDictionary(d => d.Bip);
     static InternalDefinition B(BuiltInParameter bip, string name, ForgeTypeId spec, bool ro = false) => new() { Bip = bip, Name = name, Spec = spec, ReadOnly = ro, Varies = true };
@@ -49,11 +47,6 @@ public class InternalDefinition : Definition
 public class ExternalDefinition : Definition
 {
     public Guid GUID { get; internal set; }
-    public DefinitionGroup OwnerGroup { get; internal set; }
-    public bool Visible { get; internal set; }
-    public bool UserModifiable { get; internal set; }
-    public bool HideWhenNoValue { get; internal set; }
-    public string Description { get; internal set; }
 }
 
 public class ExternalDefinitionCreationOptions
@@ -61,7 +54,6 @@ public class ExternalDefinitionCreationOptions
     public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType) { Name = name; Type = dataType; }
     internal ForgeTypeId Type;
     public string Name { get; set; }
-    public ForgeTypeId GetDataType() => Type;
     public Guid GUID { get; set; }
     public bool Visible { get; set; } = true;
     public bool UserModifiable { get; set; } = true;
@@ -94,7 +86,7 @@ public class DefinitionGroups : IEnumerable<DefinitionGroup>
 
 public class DefinitionGroup
 {
-    internal DefinitionGroup(DefinitionGroups owner, string name) { Name = name; Definitions = new Definitions(owner, this); }
+    internal DefinitionGroup(DefinitionGroups owner, string name) { Name = name; Definitions = new Definitions(owner); }
     public string Name { get; }
     public Definitions Definitions { get; }
 }
@@ -102,17 +94,15 @@ public class DefinitionGroup
 public class Definitions : IEnumerable<Definition>
 {
     readonly DefinitionGroups groups;
-    readonly DefinitionGroup group;
     internal readonly List<ExternalDefinition> List = new();
-    internal Definitions(DefinitionGroups groups, DefinitionGroup group) { this.groups = groups; this.group = group; }
+    internal Definitions(DefinitionGroups groups) { this.groups = groups; }
     public Definition this[string name] => List.FirstOrDefault(d => d.Name == name);
     public Definition Create(ExternalDefinitionCreationOptions o)
     {
         Guid guid = o.GUID == Guid.Empty ? Guid.NewGuid() : o.GUID;
         if (string.IsNullOrWhiteSpace(o.Name) || this[o.Name] != null || groups.SelectMany(g => g.Definitions.List).Any(d => d.GUID == guid))
             throw new RX.ArgumentException("The name or GUID of " + o.Name + " is empty or already in use.");
-        var d = new ExternalDefinition { Name = o.Name, Spec = o.Type, GUID = guid, OwnerGroup = group, Visible = o.Visible,
-            UserModifiable = o.UserModifiable, HideWhenNoValue = o.HideWhenNoValue, Description = o.Description ?? "" };
+        var d = new ExternalDefinition { Name = o.Name, Spec = o.Type, GUID = guid };
         List.Add(d);
         return d;
     }
@@ -122,30 +112,17 @@ public class Definitions : IEnumerable<Definition>
 
 public abstract class Binding { }
 public abstract class ElementBinding : Binding { public CategorySet Categories { get; set; } = new(); }
-public class InstanceBinding : ElementBinding
-{
-    public InstanceBinding() { }
-    public InstanceBinding(CategorySet categories) { Categories = categories; }
-}
-public class TypeBinding : ElementBinding
-{
-    public TypeBinding() { }
-    public TypeBinding(CategorySet categories) { Categories = categories; }
-}
+public class InstanceBinding : ElementBinding { public InstanceBinding(CategorySet categories) { Categories = categories; } }
+public class TypeBinding : ElementBinding { public TypeBinding(CategorySet categories) { Categories = categories; } }
 
 public class BindingMap : IEnumerable
 {
-    internal class Item { public InternalDefinition Def; public Binding Binding; public ForgeTypeId Group; }
+    internal class Item { public InternalDefinition Def; public Binding Binding; }
     readonly Document doc;
     internal readonly List<Item> Items = new();
     internal BindingMap(Document doc) { this.doc = doc; }
-    public int Size => Items.Count;
 
     Item Find(Definition d) => d is ExternalDefinition x ? Items.FirstOrDefault(i => i.Def.Guid == x.GUID) : Items.FirstOrDefault(i => i.Def == d);
-    public bool Contains(Definition key) => Find(key) != null;
-    public Binding get_Item(Definition key) => Find(key)?.Binding;
-    public bool Insert(Definition key, Binding item) => Insert(key, item, GroupTypeId.General);
-    public bool ReInsert(Definition key, Binding item) => ReInsert(key, item, GroupTypeId.General);
 
     public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId)
     {
@@ -153,7 +130,7 @@ public class BindingMap : IEnumerable
         if (Find(key) != null) return false;
         InternalDefinition def = key is InternalDefinition d ? (d.Owner?.Document == doc ? d : throw new RX.ArgumentException("The definition cannot be bound in this document."))
             : (SharedParameterElement.Lookup(doc, ((ExternalDefinition)key).GUID) ?? doc.Add(new SharedParameterElement(key.Name, key.Spec, ((ExternalDefinition)key).GUID))).Def;
-        Add(new Item { Def = def, Binding = item, Group = groupTypeId });
+        Add(new Item { Def = def, Binding = item });
         return true;
     }
 
@@ -163,7 +140,7 @@ public class BindingMap : IEnumerable
         if (old == null) return Insert(key, item, groupTypeId);
         int i = Items.IndexOf(old);
         doc.Modified(() => Items[i] = old);
-        Items[i] = new Item { Def = old.Def, Binding = item, Group = groupTypeId };
+        Items[i] = new Item { Def = old.Def, Binding = item };
         return true;
     }
 
@@ -220,7 +197,6 @@ public class Parameter
     public Element Element { get; }
     public Definition Definition => def;
     public ElementId Id => def.Id;
-    public Guid GUID => def.Guid ?? throw new RX.InvalidOperationException("The parameter is not shared.");
     public StorageType StorageType => def.Storage;
     // a project parameter that does not vary between groups cannot be changed on a grouped element
     public bool IsReadOnly => def.ReadOnly || (def.Owner != null && !def.Varies && Element.GroupId != ElementId.InvalidElementId);
@@ -265,14 +241,13 @@ public partial class Element
 
     // the built-in parameters this kind of element carries
     internal virtual IEnumerable<InternalDefinition> BuiltIns() => CatId == ElementId.InvalidElementId || this is ElementType || this is View
-        ? Enumerable.Empty<InternalDefinition>() : new[] { BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, BuiltInParameter.ALL_MODEL_MARK }.Select(InternalDefinition.BuiltIn);
+        ? Enumerable.Empty<InternalDefinition>() : new[] { InternalDefinition.BuiltIn(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS) };
 
     // built-in ones, then the ones bound to the element's category (instance bindings on instances, type bindings on types)
     internal List<InternalDefinition> Definitions() => BuiltIns().Concat(Document == null ? new InternalDefinition[0] : Document.ParameterBindings.Items
         .Where(i => ((ElementBinding)i.Binding).Categories.Any(c => c.Id == CatId) && (i.Binding is TypeBinding) == (this is ElementType)).Select(i => i.Def)).ToList();
 
-    internal virtual object Computed(InternalDefinition d) => null;
-    internal object ValueOf(InternalDefinition d) => Computed(d) ?? (Values.TryGetValue(d, out object v) ? v : null);
+    internal object ValueOf(InternalDefinition d) => Values.TryGetValue(d, out object v) ? v : null;
     internal void SetValue(InternalDefinition d, object value)
     {
         bool had = Values.TryGetValue(d, out object old);

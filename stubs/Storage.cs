@@ -44,7 +44,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public = 1, Vendor = 2, Application = 3 }
+    public enum AccessLevel { Public = 1, Vendor = 2 }
 
     public class DataStorage : Element
     {
@@ -59,8 +59,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Schema(Guid guid) { GUID = guid; }
         public Guid GUID { get; }
         public string SchemaName { get; internal set; }
-        public AccessLevel ReadAccessLevel { get; internal set; } = AccessLevel.Public;
-        public AccessLevel WriteAccessLevel { get; internal set; } = AccessLevel.Public;
         public Field GetField(string fieldName) => fields.FirstOrDefault(f => f.FieldName == fieldName);
         public IList<Field> ListFields() => fields.ToList();
         public static Schema Lookup(Guid guid) { lock (known) return known.TryGetValue(guid, out var s) ? s : null; }
@@ -69,11 +67,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public class Field
     {
-        internal Field(Schema schema, string name, Type keyType, Type valueType)
-        {
-            Schema = schema; FieldName = name; KeyType = keyType; ValueType = valueType;
-        }
-        public Schema Schema { get; }
+        internal Field(string name, Type keyType, Type valueType) { FieldName = name; KeyType = keyType; ValueType = valueType; }
         public string FieldName { get; }
         public Type KeyType { get; }
         public Type ValueType { get; }
@@ -100,8 +94,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
         Schema S => schema ?? throw new RX.InvalidOperationException("The SchemaBuilder has already finished building the Schema.");
         public SchemaBuilder SetSchemaName(string schemaName) { S.SchemaName = Name(schemaName); return this; }
-        public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) { S.ReadAccessLevel = readAccessLevel; return this; }
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) { S.WriteAccessLevel = writeAccessLevel; return this; }
+        // access levels only guard other vendors' add-ins, which the stand-in does not load
+        public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) => this;
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) => this;
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => Add(fieldName, null, fieldType);
         public FieldBuilder AddMapField(string fieldName, Type keyType, Type valueType) => Add(fieldName, keyType, valueType);
 
@@ -110,7 +105,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             if (S.GetField(Name(name)) != null) throw new RX.ArgumentException("The field name is already used: " + name);
             if (!valueTypes.Contains(value) || key != null && !valueTypes.Contains(key) || key == typeof(double) || key == typeof(float))
                 throw new RX.ArgumentException("The field type is not supported.");
-            var f = new Field(S, name, key, value);
+            var f = new Field(name, key, value);
             S.fields.Add(f);
             return new FieldBuilder(f);
         }

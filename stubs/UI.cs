@@ -12,13 +12,9 @@ using Application = Autodesk.Revit.ApplicationServices.Application;
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual = 1, ReadOnly = 2 }
+    public enum TransactionMode { Manual = 1 }
     [AttributeUsage(AttributeTargets.Class)]
-    public class TransactionAttribute : Attribute
-    {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
-    }
+    public class TransactionAttribute : Attribute { public TransactionAttribute(TransactionMode mode) { } }
 }
 
 namespace Autodesk.Revit.DB
@@ -26,9 +22,6 @@ namespace Autodesk.Revit.DB
     public class ElementSet : IEnumerable
     {
         readonly List<Element> items = new();
-        public bool Insert(Element element) { if (items.Contains(element)) return false; items.Add(element); return true; }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 }
@@ -42,7 +35,7 @@ namespace Autodesk.Revit.UI.Events
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }
+    public enum ObjectType { Element = 1 }
 
     public interface ISelectionFilter
     {
@@ -56,7 +49,6 @@ namespace Autodesk.Revit.UI.Selection
         readonly Document doc;
         internal Selection(Document document) { doc = document; }
         public ICollection<ElementId> GetElementIds() => doc.SelectionIds.ToList();
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
         {
             if (!string.IsNullOrEmpty(statusPrompt)) Console.Out.WriteLine(statusPrompt);
@@ -68,7 +60,6 @@ namespace Autodesk.Revit.UI.Selection
                 if (e != null && (selectionFilter == null || selectionFilter.AllowElement(e))) return new Reference(e);
             }
         }
-        public XYZ PickPoint() => PickPoint(null);
         public XYZ PickPoint(string statusPrompt)
         {
             if (!string.IsNullOrEmpty(statusPrompt)) Console.Out.WriteLine(statusPrompt);
@@ -117,27 +108,21 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { Document = document ?? throw new RX.ArgumentNullException("document"); Selection = new(document); }
         public Document Document { get; }
         public Selection.Selection Selection { get; }
-        public View ActiveView => Document.ActiveView;
         public View ActiveGraphicalView => Document.ActiveView;
     }
 
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, Cancel = 8, Close = 32 }
+    public enum TaskDialogResult { Ok = 1, Cancel = 2, Yes = 6, Close = 8 }
 
-    // Writes its text to Console.Out; with more than one choice it reads the answer from Console.In
-    // (a button name, or the number of a command link); at the end of input it answers Cancel.
+    // Writes its text to Console.Out; with more than one button it reads the answer (a button name) from Console.In;
+    // at the end of input it answers Cancel.
     public class TaskDialog : IDisposable
     {
-        readonly SortedDictionary<int, string> links = new();
         public TaskDialog(string title) { Title = title; }
         public string Title { get; set; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
-        public bool AllowCancellation { get; set; } = true;
         public TaskDialogCommonButtons CommonButtons { get; set; }
-        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => links[(int)id] = mainContent;
-        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent) => links[(int)id] = mainContent + " - " + supportingContent;
 
         public static TaskDialogResult Show(string title, string mainInstruction) => Show(title, mainInstruction, TaskDialogCommonButtons.None);
         public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons)
@@ -145,24 +130,21 @@ namespace Autodesk.Revit.UI
 
         public TaskDialogResult Show()
         {
-            var buttons = CommonButtons == TaskDialogCommonButtons.None && links.Count == 0 ? TaskDialogCommonButtons.Close : CommonButtons;
+            var buttons = CommonButtons == TaskDialogCommonButtons.None ? TaskDialogCommonButtons.Close : CommonButtons;
             var names = Enum.GetValues(typeof(TaskDialogCommonButtons)).Cast<TaskDialogCommonButtons>()
                 .Where(b => b != 0 && buttons.HasFlag(b)).Select(b => b.ToString()).ToList();
             var o = Console.Out;
             o.WriteLine("[" + Title + "]");
             foreach (var t in new[] { MainInstruction, MainContent }) if (!string.IsNullOrEmpty(t)) o.WriteLine(t);
-            foreach (var l in links) o.WriteLine((l.Key - 1000) + ". " + l.Value);
             if (names.Count > 0) o.WriteLine(string.Join(" ", names.Select(n => "[" + n + "]")));
-            if (names.Count + links.Count == 1)
-                return links.Count == 1 ? (TaskDialogResult)links.Keys.First() : (TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), names[0]);
+            if (names.Count == 1) return (TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), names[0]);
             while (true)
             {
                 var a = Console.In.ReadLine()?.Trim();
                 if (a == null) return TaskDialogResult.Cancel;
-                if (int.TryParse(a, out var n) && links.ContainsKey(n + 1000)) return (TaskDialogResult)(n + 1000);
                 var b = names.FirstOrDefault(x => string.Equals(x, a, StringComparison.OrdinalIgnoreCase));
                 if (b != null) return (TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), b);
-                if (AllowCancellation && a.Equals("Cancel", StringComparison.OrdinalIgnoreCase)) return TaskDialogResult.Cancel;
+                if (a.Equals("Cancel", StringComparison.OrdinalIgnoreCase)) return TaskDialogResult.Cancel;
             }
         }
         public void Dispose() { }
@@ -179,7 +161,7 @@ namespace Autodesk.Revit.UI
         {
             if (string.IsNullOrEmpty(tabName) || tabs.ContainsKey(tabName)) throw new RX.ArgumentException("Bad or existing tab name: " + tabName);
             tabs[tabName] = new List<RibbonPanel>();
-            Autodesk.Windows.ComponentManager.Ribbon.Tabs.Add(new Autodesk.Windows.RibbonTab { Title = tabName, Id = tabName });
+            Autodesk.Windows.ComponentManager.Ribbon.Tabs.Add(new Autodesk.Windows.RibbonTab { Title = tabName });
         }
         public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel(AddIns, panelName);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
@@ -191,7 +173,6 @@ namespace Autodesk.Revit.UI
             return panel;
         }
         public List<RibbonPanel> GetRibbonPanels() => Panels(AddIns).ToList();
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => Panels(tabName).ToList();
         List<RibbonPanel> Panels(string tab) => tab != null && tabs.TryGetValue(tab, out var l) ? l : throw new RX.ArgumentException("No tab named " + tab);
     }
 
@@ -200,7 +181,6 @@ namespace Autodesk.Revit.UI
         readonly List<RibbonItem> items = new();
         internal RibbonPanel(string name) { Name = name; }
         public string Name { get; set; }
-        public IList<RibbonItem> GetItems() => items.ToList();
         public RibbonItem AddItem(RibbonItemData itemData)
         {
             if (itemData == null || items.Any(i => i.Name == itemData.Name)) throw new RX.ArgumentException("Item data is null or its name is already used.");
@@ -208,7 +188,6 @@ namespace Autodesk.Revit.UI
             {
                 PushButtonData d => new PushButton(d),
                 PulldownButtonData d => new PulldownButton(d),
-                TextBoxData d => new TextBox(d),
                 _ => throw new RX.ArgumentException("Unsupported item data."),
             };
             items.Add(item);
@@ -225,11 +204,10 @@ namespace Autodesk.Revit.UI
     public abstract class ButtonData : RibbonItemData
     {
         // Images are kept as object so that the ribbon also loads where WPF (PresentationCore) is missing, e.g. Mono.
-        internal object large, small;
+        internal object large;
         protected ButtonData(string name, string text) : base(name) { Text = text; }
         public string Text { get; set; }
         public ImageSource LargeImage { get => (ImageSource)large; set => large = value; }
-        public ImageSource Image { get => (ImageSource)small; set => small = value; }
     }
     public class PushButtonData : ButtonData
     {
@@ -238,21 +216,18 @@ namespace Autodesk.Revit.UI
         public string ClassName { get; set; }
     }
     public class PulldownButtonData : ButtonData { public PulldownButtonData(string name, string text) : base(name, text) { } }
-    public class TextBoxData : RibbonItemData { public TextBoxData(string name) : base(name) { } }
 
     public abstract class RibbonItem
     {
         protected RibbonItem(RibbonItemData d) { Name = d.Name; ToolTip = d.ToolTip; }
         public string Name { get; }
-        public string ItemText { get; set; }
         public string ToolTip { get; set; }
     }
     public abstract class RibbonButton : RibbonItem
     {
-        object large, small;
-        protected RibbonButton(ButtonData d) : base(d) { ItemText = d.Text; large = d.large; small = d.small; }
+        object large;
+        protected RibbonButton(ButtonData d) : base(d) { large = d.large; }
         public ImageSource LargeImage { get => (ImageSource)large; set => large = value; }
-        public ImageSource Image { get => (ImageSource)small; set => small = value; }
     }
     public class PushButton : RibbonButton
     {
@@ -271,22 +246,14 @@ namespace Autodesk.Revit.UI
             buttons.Add(b);
             return b;
         }
-        public IList<PushButton> GetItems() => buttons.ToList();
     }
-    public class TextBox : RibbonItem
-    {
-        internal TextBox(TextBoxData d) : base(d) { }
-        public object Value { get; set; } = "";
-    }
+    // nothing adds one: the add-in's ribbon has no text box (XUnitUtils names it in helpers)
+    public class TextBox { TextBox() { } public object Value { get; set; } }
 }
 
 namespace Autodesk.Windows
 {
     public static class ComponentManager { public static RibbonControl Ribbon { get; } = new RibbonControl(); }
     public class RibbonControl { public List<RibbonTab> Tabs { get; } = new(); }
-    public class RibbonTab
-    {
-        public string Id { get; set; }
-        public string Title { get; set; }
-    }
+    public class RibbonTab { public string Title { get; set; } }
 }

@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB;
 
 public class ForgeTypeId : IEquatable<ForgeTypeId>
 {
+    // XmlSerializer creates it this way (the add-in stores ParameterItem.ParameterType in its settings)
     public ForgeTypeId() { TypeId = ""; }
     public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
     public string TypeId { get; set; }
@@ -97,7 +98,6 @@ public class Units
         bool metric = LengthUnit != UnitTypeId.Feet && LengthUnit != UnitTypeId.Inches;
         return options[specTypeId] = new FormatOptions(dim == 1 ? LengthUnit : dim == 0 ? UnitTypeId.General : metric ? UnitTypeId.SquareMeters : UnitTypeId.SquareFeet);
     }
-    public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions formatOptions) { options[specTypeId] = formatOptions; }
 }
 
 public static class UnitFormatUtils

@@ -83,7 +83,8 @@ internal static class ModelFile
         }
         if (!doc.AllElements.OfType<View>().Any(v => v.ViewType == ViewType.FloorPlan)) doc.Add(new View(ViewType.FloorPlan)).Name = "Level 1";
         if (!doc.AllElements.OfType<View3D>().Any()) doc.Add(new View3D { DisplayStyle = DisplayStyle.Shading }).Name = "{3D}";
-        if (!doc.AllElements.OfType<FilledRegionType>().Any(t => t.Name == "Solid_Black")) doc.Add(new FilledRegionType()).Name = "Solid_Black";
+        // one filled region type, as a Revit template has
+        if (!doc.AllElements.OfType<FilledRegionType>().Any()) doc.Add(new FilledRegionType()).Name = "Solid fill";
         doc.SelectionIds = Cats(A(root.Element("Selection") ?? root, "ids"));
         doc.Loading = false;
         return doc;

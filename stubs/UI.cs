@@ -199,14 +199,12 @@ namespace Autodesk.Revit.UI
     {
         protected RibbonItemData(string name) { Name = name; }
         public string Name { get; set; }
-        public string ToolTip { get; set; }
     }
     public abstract class ButtonData : RibbonItemData
     {
         // Images are kept as object so that the ribbon also loads where WPF (PresentationCore) is missing, e.g. Mono.
         internal object large;
-        protected ButtonData(string name, string text) : base(name) { Text = text; }
-        public string Text { get; set; }
+        protected ButtonData(string name, string text) : base(name) { }
         public ImageSource LargeImage { get => (ImageSource)large; set => large = value; }
     }
     public class PushButtonData : ButtonData
@@ -219,7 +217,7 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonItem
     {
-        protected RibbonItem(RibbonItemData d) { Name = d.Name; ToolTip = d.ToolTip; }
+        protected RibbonItem(RibbonItemData d) { Name = d.Name; }
         public string Name { get; }
         public string ToolTip { get; set; }
     }

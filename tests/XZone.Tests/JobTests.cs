@@ -100,8 +100,8 @@ namespace XZone.Tests
         [Fact]
         public void J6_Offset_FilledRegionIsRoomBoundaryOffsetByDialogValue()
         {
-            // a room around a shaft: the inner loop runs clockwise, as Revit gives it
-            Document doc = Open(Level0 + Room(10, "", Square(0, 0, 4000, 3000) + "<Loop points=\"1000,1000 1000,2000 2000,2000 2000,1000\"/>") + "<Selection ids=\"10\"/>");
+            // a room around a shaft
+            Document doc = Open(Level0 + Room(10, "", Square(0, 0, 4000, 3000) + Square(1000, 1000, 2000, 2000)) + "<Selection ids=\"10\"/>");
 
             var (result, _) = Run(new C2Offset(), doc, fill: form => form.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = "250");
 

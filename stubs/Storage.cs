@@ -62,7 +62,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Field GetField(string fieldName) => fields.FirstOrDefault(f => f.FieldName == fieldName);
         public IList<Field> ListFields() => fields.ToList();
         public static Schema Lookup(Guid guid) { lock (known) return known.TryGetValue(guid, out var s) ? s : null; }
-        internal static Schema Register(Schema s) { lock (known) return known.TryGetValue(s.GUID, out var old) ? old : known[s.GUID] = s; }
+        // as Revit's SchemaBuilder.Finish, a GUID already registered in the session is refused
+        internal static Schema Register(Schema s) { lock (known) return known.ContainsKey(s.GUID) ? throw new RX.InvalidOperationException("A different Schema with a matching identity already exists.") : known[s.GUID] = s; }
     }
 
     public class Field

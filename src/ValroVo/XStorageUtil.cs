@@ -344,7 +344,7 @@ namespace ValroVo
         public static T ReadDataFromStringFieldStorage_<T>(string schemaName, string schemaGuidString, string dataStorageName, Document document, bool readOnly)
         {
             DataStorage dataStorage;
-            if (readOnly)
+            if (!readOnly)
                 dataStorage = GetOrCreateStringFieldStorage(schemaName, schemaGuidString, dataStorageName, typeof(T), document);
             else
                 dataStorage = GetDataStorage(schemaGuidString, dataStorageName, document);
@@ -568,6 +568,10 @@ namespace ValroVo
                 value = fields[keyOld];
                 fields.Remove(keyOld);
             }
+            else
+            {
+                return false;
+            }
 
             if (!fields.ContainsKey(keyNew))
             {
@@ -651,7 +655,7 @@ namespace ValroVo
             if (element == null)
                 return false;
 
-            SubTransaction t = new SubTransaction(element.Document);
+            using SubTransaction t = new SubTransaction(element.Document);
             t.Start();
             try
             {
@@ -707,7 +711,7 @@ namespace ValroVo
             if (element == null)
                 return false;
 
-            SubTransaction t = new SubTransaction(element.Document);
+            using SubTransaction t = new SubTransaction(element.Document);
             t.Start();
             try
             {
@@ -840,7 +844,7 @@ namespace ValroVo
 
                     builder.SetSchemaName(schemaName);
 
-                    result = builder.Finish();
+                    result = Schema.Lookup(new Guid(schemaGuidString)) ?? builder.Finish();
 
                     Entity schemaEntity = new Entity(result);
                     object data = Activator.CreateInstance(defaultDataType);
@@ -874,7 +878,7 @@ namespace ValroVo
 
                     builder.SetSchemaName(schemaName);
 
-                    result = builder.Finish();
+                    result = Schema.Lookup(new Guid(schemaGuidString)) ?? builder.Finish();
 
                     Entity schemaEntity = new Entity(result);
                     object data = Activator.CreateInstance(defaultDataType);
@@ -908,7 +912,7 @@ namespace ValroVo
 
                     builder.SetSchemaName(schemaName);
 
-                    result = builder.Finish();
+                    result = Schema.Lookup(new Guid(schemaGuidString)) ?? builder.Finish();
 
                     Entity schemaEntity = new Entity(result);
 #if REVIT2021
@@ -945,7 +949,7 @@ namespace ValroVo
 
                     builder.SetSchemaName(schemaName);
 
-                    result = builder.Finish();
+                    result = Schema.Lookup(new Guid(schemaGuidString)) ?? builder.Finish();
 
                     Entity schemaEntity = new Entity(result);
                     var data = Activator.CreateInstance(defaultDataType);

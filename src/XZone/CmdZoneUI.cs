@@ -80,7 +80,7 @@ namespace XZone
                     new LocalParamUtil(doc).InitParameters();
                 }
 
-                settings = XStorageUtil.ReadDataFromStringFieldStorage_<ZoneStorageEx>(SchemaName, SchemaGuid, DataStorageName, doc, false)
+                settings = XStorageUtil.ReadDataFromStringFieldStorage_<ZoneStorageEx>(SchemaName, SchemaGuid, DataStorageName, doc, true)
                     ?? new ZoneStorageEx();
 
                 using (var form = new ZoneSettingsForm(doc, settings))

@@ -24,8 +24,9 @@ namespace XZone.Tests
         public void J2_Zones_DialogThenValuesCopiedToElementsInZones()
         {
             Document doc = Open(TwoRooms);
-
-            var (result, _) = Run(new CmdZoneUI(), doc, fill: form =>
+            // a read-only read of a model with no settings yet finds none and writes nothing
+            Assert.Null(XStorageUtil.ReadDataFromStringFieldStorage_<ZoneStorageEx>(ZoneSettingsStore.SchemaName, ZoneSettingsStore.SchemaGuid, ZoneSettingsStore.DataStorageName, doc, true));
+            Action<Form> fill = form =>
             {
                 if (form is not ZoneSettingsForm) { return; }
                 form.Select("ZoneFilterComboBox", "Zones");
@@ -34,12 +35,16 @@ namespace XZone.Tests
                 var grid = form.Find<DataGridView>("ParameterGrid");
                 var source = (DataGridViewComboBoxColumn)grid.Columns["Source"];
                 grid.Rows[0].Cells["Source"].Value = source.Items.Cast<ParameterItem>().Single(t => t.Name == "Comments");
-            });
+            };
+
+            var (result, _) = Run(new CmdZoneUI(), doc, fill: fill);
 
             Assert.Equal(Result.Succeeded, result);
             Assert.Equal(new[] { "Office", "Store", "NoValue" }, new[] { 20, 21, 22 }.Select(id => doc.Comments(id)));
-            var saved = XStorageUtil.ReadDataFromStringFieldStorage_<ZoneStorageEx>(ZoneSettingsStore.SchemaName, ZoneSettingsStore.SchemaGuid, ZoneSettingsStore.DataStorageName, doc, false);
+            var saved = XStorageUtil.ReadDataFromStringFieldStorage_<ZoneStorageEx>(ZoneSettingsStore.SchemaName, ZoneSettingsStore.SchemaGuid, ZoneSettingsStore.DataStorageName, doc, true);
             Assert.Equal((30, 31, "Comments"), (saved.ZoneFilter, saved.ElementFilter, saved.RowData.Single().Source.Name));
+            // a second model stores its settings under the schema the first one registered
+            Assert.Equal(Result.Succeeded, Run(new CmdZoneUI(), Open(TwoRooms), fill: fill).Result);
         }
 
         [Fact]

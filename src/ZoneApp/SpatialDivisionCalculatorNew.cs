@@ -109,9 +109,9 @@ namespace ZoneApp
                 return false;
             }
 
-            LevelUtil = new LevelUtil(ZoneDoc, ZoneCategory);
-
             ZoneCategory = (BuiltInCategory)ZoneElements.First().Category.Id.Value;
+
+            LevelUtil = new LevelUtil(ZoneDoc, ZoneCategory);
 
             if ((long)ZoneCategory == (long)BuiltInCategory.OST_Levels)
             {
@@ -205,7 +205,7 @@ namespace ZoneApp
                     if (pI.ParameterKey < -1)
                     {
                         BuiltInParameter BIP = (BuiltInParameter)pI.ParameterKey;
-                        if (firstElement.get_Parameter(BIP).Definition is InternalDefinition defI)
+                        if (firstElement.get_Parameter(BIP)?.Definition is InternalDefinition defI)
                         {
                             if (!defI.VariesAcrossGroups)
                             {
@@ -361,7 +361,7 @@ namespace ZoneApp
 
                 sw.Stop();
 
-                string tsMessage = sw.Elapsed.ToString(@"ss\.fff") + " seconds to process";
+                string tsMessage = sw.Elapsed.TotalSeconds.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) + " seconds to process";
                 this.ReportData.Add(tsMessage);
             }
         }
@@ -487,14 +487,16 @@ namespace ZoneApp
 
         {
             List<ZoneData> ZoneData = GetZoneData(ElemDoc, progressDialog, offset, reportData);
-            if (!ZoneData.Any()) { return new List<ElementId>(); }
+            if (!ZoneData.Any()) { return AllElemsInFilter.Select(t => t.Id).Except(isDone).Distinct().ToList(); }
 
             if (ZoneData[0].Zone is not Level)
             {
                 ZoneData = ZoneData.OrderBy(t => t.ZoneBoundaries.ElementAt(0).Area()).ToList();
             }
 
-            reportData = reportData.Distinct().ToList();
+            List<string> distinctReport = reportData.Distinct().ToList();
+            reportData.Clear();
+            reportData.AddRange(distinctReport);
 
             if (ZoneData.Count == 0)
             {
@@ -514,7 +516,7 @@ namespace ZoneApp
                     {
                         progressDialog.CloseIt();
                         t.RollBack();
-                        return new List<ElementId>();
+                        return AllElemsInFilter.Select(s => s.Id).Except(isDone).Distinct().ToList();
                     }
                     progressDialog.ProgressIncrement(1, true);
 
@@ -577,6 +579,7 @@ namespace ZoneApp
                             for (int b = 0; b < ZoneSettings.RowData.Count; b++)
                             {
                                 ParameterItem source = ZoneSettings.RowData[b].Source;
+                                source.Value = null;
 
                                 Element eZone = ZoneData[i].Zone;
                                 if (!source.IsInstance)
@@ -796,7 +799,7 @@ namespace ZoneApp
             directShape.Name = temp + value;
 
             try { directShape.SetShape(new Autodesk.Revit.DB.GeometryObject[] { solid }); return true; }
-            catch { }
+            catch { doc.Delete(directShape.Id); directShape = null; }
 
             return false;
         }
@@ -837,7 +840,7 @@ namespace ZoneApp
             {
                 foreach (GeometryInstance gI in geo.Where(t => t is GeometryInstance).Cast<GeometryInstance>())
                 {
-                    rawSolids = gI.GetInstanceGeometry().Where(t => t is Solid).Cast<Solid>().Where(t => t.Volume > 0);
+                    rawSolids = rawSolids.Concat(gI.GetInstanceGeometry().Where(t => t is Solid).Cast<Solid>().Where(t => t.Volume > 0));
                 }
             }
 

@@ -259,7 +259,7 @@ namespace ZoneApp
 					if (otherFilter != null)
 					{
 						List<ElementFilter> newNestetdFilters;
-						this.PopulateFilters(this.HostDoc, otherFilter, out newNestetdFilters);
+						if (this.PopulateFilters(this.HostDoc, otherFilter, out newNestetdFilters) == false) return false;
 
 						if (otherFilter is LogicalAndFilter)
 						{
@@ -333,7 +333,7 @@ namespace ZoneApp
 					if (otherFilter != null)
 					{
 						List<ElementFilter> newNestetdFilters;
-						this.PopulateFilters(this.HostDoc, otherFilter, out newNestetdFilters);
+						if (this.PopulateFilters(this.HostDoc, otherFilter, out newNestetdFilters) == false) return false;
 
 						if (otherFilter is LogicalAndFilter)
 						{
@@ -522,7 +522,7 @@ namespace ZoneApp
 					}
 				}
 			}
-			return true;
+			return rules.Count > 0;
 		}
 	}
 

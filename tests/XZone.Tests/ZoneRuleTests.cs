@@ -103,6 +103,67 @@ namespace XZone.Tests
             Assert.Equal(new[] { "L", "NoValue", "NoValue" }, new[] { 20, 21, 22 }.Select(id => doc.Comments(id)));
         }
 
+        [Fact]
+        public void LinkedZones_NestedRuleOnNonSharedParameter_NoLinkFilter()
+        {
+            const string guid = "33333333-3333-3333-3333-333333333333";
+            Document doc = Open("<Parameter id=\"100\" name=\"Zone Type\" type=\"Text\" guid=\"" + guid + "\" categories=\"OST_Rooms\"/>"
+                + "<Parameter id=\"101\" name=\"Use\" type=\"Text\" categories=\"OST_Rooms\"/>" + Filters + "<Link id=\"40\" file=\"link.xml\"/>" + Desk(20, 2000, 2000),
+                "<Parameter id=\"200\" name=\"Zone Type\" type=\"Text\" guid=\"" + guid + "\" categories=\"OST_Rooms\"/>" + Level0
+                + Room(10, "L", Square(0, 0, 4000, 4000), extra: "<Param name=\"Zone Type\" value=\"Office\"/>"));
+            ElementFilter rule(long id) => new ElementParameterFilter(new List<FilterRule> { new FilterStringRule(new ParameterValueProvider(new ElementId(id)), new FilterStringEquals(), "Office") });
+            ZoneStorageEx settings = Settings(link: 40);
+            using (var tx = new Transaction(doc, "setup"))
+            {
+                tx.Start();
+                var nested = new LogicalOrFilter(rule(100), rule(101));
+                settings.ZoneFilter = ParameterFilterElement.Create(doc, "Nested", new List<ElementId> { new ElementId(BuiltInCategory.OST_Rooms) }, new LogicalAndFilter(new List<ElementFilter> { nested })).Id.Value;
+                tx.Commit();
+            }
+
+            Assert.False(new SpatialDivisionCalculatorNew(doc, settings, new List<Element>(), true).Init());
+        }
+
+        [Fact]
+        public void TargetTheElementsLack_GroupedElements_FailuresReported()
+        {
+            Document doc = Open(Level0 + Filters + Room(10, "A", Square(0, 0, 4000, 4000)) + Desk(20, 1000, 1000)
+                + "<Element id=\"21\" category=\"OST_Furniture\" group=\"99\" min=\"2000,2000,0\" max=\"2200,2200,500\"/>");
+            ZoneStorageEx settings = Settings();
+            settings.RowData[0].Target = new ParameterItem((long)BuiltInParameter.ROOM_NAME, "Name");
+
+            List<string> report = Zone(doc, settings);
+
+            Assert.Equal(2, report.Count(t => t.StartsWith("Could not set parameter Name on")));
+        }
+
+        [Fact]
+        public void ZoneWithoutSourceParameter_GivesNoValueOfAnotherZone()
+        {
+            Document doc = Open(Level0 + "<Parameter id=\"100\" name=\"Zone Name\" type=\"Text\" categories=\"OST_Rooms\"/>"
+                + "<Filter id=\"30\" name=\"Zones\" categories=\"OST_Rooms,OST_GenericModel\"/><Filter id=\"31\" name=\"Furniture\" categories=\"OST_Furniture\"/>"
+                + Room(10, "", Square(0, 0, 4000, 4000), extra: "<Param name=\"Zone Name\" value=\"A\"/>")
+                + "<Element id=\"12\" category=\"OST_GenericModel\" min=\"5000,0,0\" max=\"11000,4000,3000\"/>" + Desk(20, 2000, 2000) + Desk(21, 8000, 2000));
+            ZoneStorageEx settings = Settings();
+            settings.RowData[0] = new RowData(new ParameterItem(100, "Zone Name") { IsInstance = true }, new ParameterItem((long)BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "Comments"));
+
+            Zone(doc, settings);
+
+            Assert.Equal(new[] { "A", "" }, new[] { 20, 21 }.Select(id => doc.Comments(id)));
+        }
+
+        [Fact]
+        public void NoZoneGeometry_ElementsResetToNoValue()
+        {
+            Document doc = Open(Level0 + "<Filter id=\"30\" name=\"Zones\" categories=\"OST_GenericModel\"/><Filter id=\"31\" name=\"Furniture\" categories=\"OST_Furniture\"/>"
+                + "<Element id=\"12\" category=\"OST_GenericModel\"/>" + Desk(20, 1000, 1000, 0, "old"));
+
+            List<string> report = Zone(doc, Settings());
+
+            Assert.Equal("NoValue", doc.Comments(20));
+            Assert.Contains("1 elements did not find any zone and target parameters was reset to \"NoValue\"", report);
+        }
+
         [Theory]
         [InlineData("nothing", true)]
         [InlineData("no zones", false)]

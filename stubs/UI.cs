@@ -173,6 +173,7 @@ namespace Autodesk.Revit.UI
             return panel;
         }
         public List<RibbonPanel> GetRibbonPanels() => Panels(AddIns).ToList();
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => Panels(tabName).ToList();
         List<RibbonPanel> Panels(string tab) => tab != null && tabs.TryGetValue(tab, out var l) ? l : throw new RX.ArgumentException("No tab named " + tab);
     }
 

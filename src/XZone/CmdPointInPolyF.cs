@@ -54,7 +54,7 @@ namespace XZone
                     }
                     if (GetSpatialBoundaries(sp, op, out IList<CurveLoop> bounds))
                     {
-                        loops = bounds.ToList();
+                        loops.AddRange(bounds);
                     }
                 }
                 else
@@ -259,7 +259,7 @@ namespace XZone
                     }
                     if (GetSpatialBoundaries(sp, op, out IList<CurveLoop> bounds))
                     {
-                        perimList = bounds.ToList();
+                        perimList.AddRange(bounds);
                     }
                 }
                 else

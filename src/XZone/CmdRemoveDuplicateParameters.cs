@@ -78,6 +78,9 @@ namespace XZone
 
                 //Remove extra Params that have no Value
                 var paramsToDelete = duplicate_parameter_hasValue.Where(s => s.Value == 0).Select(s => s.Key).ToList();
+                // values on types and on the elements left out above count too
+                var allElements = new FilteredElementCollector(doc).WhereElementIsElementType().Concat(new FilteredElementCollector(doc).WhereElementIsNotElementType()).ToList();
+                paramsToDelete = paramsToDelete.Where(id => !allElements.Any(el => el.Parameters.Cast<Parameter>().Any(p => p.Id == id && XUtils.GetParameterValue2(doc, p, doc.GetWorksetTable(), out _)))).ToList();
 
                 paramsToDelete = paramsToDelete.Distinct().ToList();
                 numberOfDuplicateParams = paramsToDelete.Count.ToString();
@@ -276,7 +279,7 @@ namespace XZone
 
             for (int i = 0; i < cs.LayerCount; i++)
             {
-                if (i == cs.VariableLayerIndex) isCore = cs.IsCoreLayer(i);
+                if (i == cs.VariableLayerIndex) isCore |= cs.IsCoreLayer(i);
                 else
                 {
                     double width = cs.GetLayerWidth(i);
@@ -300,6 +303,11 @@ namespace XZone
                 t.Start();
 
                 var compElev = floor.LookupParameter("Compound Elevation");
+                if (compElev == null)
+                {
+                    message = "The floor has no parameter \"Compound Elevation\".";
+                    return Result.Failed;
+                }
 
                 string value = "top +" + top + Environment.NewLine + "bottom +" + bottom + Environment.NewLine +
                     "top core +" + coreTop + Environment.NewLine + "bottom core +" + coreBottom;

@@ -121,7 +121,7 @@ namespace XZone {
 
         public static bool ValidateAndReformatRibbonTextBoxLength(RibbonTextBox box, Units units, out string text, out double value)
         {
-            if (!ValidateAndReformatLengthInput(box.Value.ToString(), units, out text, out value)) {
+            if (!ValidateAndReformatLengthInput(System.Convert.ToString(box.Value), units, out text, out value)) {
                 return false;
             }
             box.Value = text;
@@ -129,7 +129,7 @@ namespace XZone {
         }
 
         public static bool ValidateAndReformatRibbonTextBox(RibbonTextBox box, Units units, ForgeTypeId ut, double defaultVal = 0.0) {
-            string input = string.IsNullOrEmpty(box.Value.ToString()) ? defaultVal.ToString() : box.Value.ToString();
+            string input = string.IsNullOrEmpty(box.Value?.ToString()) ? defaultVal.ToString() : box.Value.ToString();
             string ret;
 
             if (ValidateAndReformatInput(input, units, ut, out ret))

@@ -284,8 +284,8 @@ namespace XZone
             if (null == btmGeomElem)
                 return false;
 
-            var btmFaces = (btmGeomElem.Where(t => t is Solid).FirstOrDefault() as Solid).Faces[0] as PlanarFace;
-            var crvLps = btmFaces.GetEdgesAsCurveLoops();
+            var btmFaces = (btmGeomElem.Where(t => t is Solid).FirstOrDefault() as Solid)?.Faces[0] as PlanarFace;
+            var crvLps = btmFaces?.GetEdgesAsCurveLoops();
 
             if (null != crvLps && crvLps.Count > 0)
             {
@@ -293,7 +293,7 @@ namespace XZone
                 return true;
             }
 
-            return true;
+            return false;
         }
         
         public static IList<RevitLinkInstance> GetRVTLinkedInstances(Document doc)
@@ -1268,8 +1268,19 @@ namespace XZone
 
         public static BitmapSource GetImageSource(System.Drawing.Bitmap image)
         {
-            return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(image.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            IntPtr hBitmap = image.GetHbitmap();
+            try
+            {
+                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr hObject);
 
         public static string SplitOnFirstCapital(string inputString)
         {
@@ -1401,7 +1412,7 @@ namespace XZone
         {
             GetOrCreateTab(uiapp, tabName);
 
-            Autodesk.Revit.UI.RibbonPanel panel = uiapp.GetRibbonPanels()
+            Autodesk.Revit.UI.RibbonPanel panel = uiapp.GetRibbonPanels(tabName)
                 .Where(t => t.Name == panelName).FirstOrDefault();
 
             if (null == panel)

@@ -137,7 +137,8 @@ namespace XZone.Tests
                 + "<Parameter id=\"100\" name=\"Zone Name\" type=\"Text\" guid=\"" + other + "\" categories=\"OST_Furniture\"/>"
                 + "<Parameter id=\"101\" name=\"Zone Name\" type=\"Text\" guid=\"" + file + "\" categories=\"OST_Furniture\"/>"
                 + "<Parameter id=\"102\" name=\"Zone Name\" type=\"Text\" categories=\"OST_Furniture\"/>"
-                + "<Element id=\"20\" category=\"OST_Furniture\" min=\"0,0,0\" max=\"10,10,10\"><Param id=\"100\" value=\"A\"/></Element>"
+                + "<Parameter id=\"103\" name=\"Zone Name\" type=\"Text\" instance=\"false\" categories=\"OST_Furniture\"/>"
+                + "<Element id=\"20\" category=\"OST_Furniture\" min=\"0,0,0\" max=\"10,10,10\"><Param id=\"100\" value=\"A\"/><TypeParam id=\"103\" value=\"T\"/></Element>"
                 + "<Element id=\"21\" category=\"OST_Furniture\" min=\"0,0,0\" max=\"10,10,10\"/>");
 
             var (result, output) = Run(new CmdRemoveDuplicateParameters(), doc, "Yes\n");
@@ -147,6 +148,7 @@ namespace XZone.Tests
             Assert.False(doc.Get(20).get_Parameter(new Guid(other)).HasValue);
             Assert.NotNull(doc.Get(100));
             Assert.Null(doc.Get(102));
+            Assert.NotNull(doc.Get(103)); // its value is on the type
             Assert.Contains("1 duplicate and empty parameters removed", output);
             string clipboard = null;
             OnUiThread(() => clipboard = Clipboard.GetText());
@@ -156,9 +158,11 @@ namespace XZone.Tests
         [Fact]
         public void J9_CompoundElevations_AllFourInMillimetres()
         {
-            Document doc = Open("<Level id=\"1\" name=\"L3\" elevation=\"3000\"/><Parameter id=\"100\" name=\"Compound Elevation\" type=\"Text\" categories=\"OST_Floors\"/>"
-                + "<FloorType id=\"50\" name=\"Floor 300\"><Layer width=\"50\"/><Layer width=\"200\" core=\"true\"/><Layer width=\"50\"/></FloorType>"
-                + "<Element id=\"60\" category=\"OST_Floors\" class=\"Floor\" type=\"50\" level=\"1\">" + Square(0, 0, 5000, 5000) + "</Element>", elevation: 1000);
+            string floor = "<Level id=\"1\" name=\"L3\" elevation=\"3000\"/><FloorType id=\"50\" name=\"Floor 300\"><Layer width=\"50\"/><Layer width=\"200\" core=\"true\"/><Layer width=\"50\"/></FloorType>"
+                + "<Element id=\"60\" category=\"OST_Floors\" class=\"Floor\" type=\"50\" level=\"1\">" + Square(0, 0, 5000, 5000) + "</Element>";
+            Document doc = Open("<Parameter id=\"100\" name=\"Compound Elevation\" type=\"Text\" categories=\"OST_Floors\"/>" + floor, elevation: 1000);
+            // a floor without the parameter fails, not crashes
+            Assert.Equal(Result.Failed, Run(new CmdCompoundElevations(), Open(floor), "60\n").Result);
 
             Assert.Equal(Result.Succeeded, Run(new CmdCompoundElevations(), doc, "60\n").Result);
             Assert.Equal(new[] { "top +4000", "bottom +3700", "top core +3950", "bottom core +3750" },

@@ -4,9 +4,17 @@ using static XZone.Tests.Models;
 
 namespace XZone.Tests
 {
-    // The helpers the jobs rest on: the offset text box.
+    // The helpers the jobs rest on: the offset text box, the ribbon panel.
     public class RuleTests
     {
+        [Fact]
+        public void RibbonPanelOnTab_SecondCallFindsIt()
+        {
+            var app = new Autodesk.Revit.UI.UIControlledApplication();
+
+            Assert.Same(XUtils.GetOrCreateRibbonPanel(app, "XZone", "Zones"), XUtils.GetOrCreateRibbonPanel(app, "XZone", "Zones"));
+        }
+
         [Theory]
         [InlineData("250", "250 mm")]
         [InlineData("abc", "100 mm")]

@@ -242,10 +242,10 @@ namespace XZone
         {
             new ElementId(BuiltInCategory.OST_ProjectInformation),
             new ElementId(BuiltInCategory.OST_Materials),
-            new ElementId(-2001276L),
+            new ElementId(BuiltInCategory.OST_LinkBasePoint),
             new ElementId(BuiltInCategory.OST_ProjectBasePoint),
             new ElementId(BuiltInCategory.OST_SharedBasePoint),
-            new ElementId(-2009609L)
+            new ElementId(BuiltInCategory.OST_SunStudy)
         };
     }
 

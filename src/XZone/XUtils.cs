@@ -354,36 +354,36 @@ namespace XZone
         
         private static List<ElementId> InapplicableCategories = new List<ElementId>
         {
-            new ElementId((BuiltInCategory)(-2001001)),
+            new ElementId(BuiltInCategory.OST_MEPSystemZone),
             new ElementId(BuiltInCategory.OST_DuctSystem),
             new ElementId(BuiltInCategory.OST_PipingSystem),
             new ElementId(BuiltInCategory.OST_ElectricalCircuit),
-            new ElementId((BuiltInCategory)(-2000560)),
+            new ElementId(BuiltInCategory.OST_RasterImages),
             new ElementId(BuiltInCategory.OST_RvtLinks),
         };
 
         public static ICollection<BuiltInCategory> ValidCategories = new List<BuiltInCategory>
         {
-            (BuiltInCategory)(-2006202),
-            (BuiltInCategory)(-2006203),
-            (BuiltInCategory)(-2006204),
-            (BuiltInCategory)(-2006205),
-            (BuiltInCategory)(-2009003),
-            (BuiltInCategory)(-2001055),
-            (BuiltInCategory)(-2006130),
-            (BuiltInCategory)(-2006134),
-            (BuiltInCategory)(-2006138),
-            (BuiltInCategory)(-2006133),
-            (BuiltInCategory)(-2006135),
-            (BuiltInCategory)(-2006136),
-            (BuiltInCategory)(-2006241),
-            (BuiltInCategory)(-2006245),
-            (BuiltInCategory)(-2006246),
-            (BuiltInCategory)(-2006248),
-            (BuiltInCategory)(-2006137),
-            (BuiltInCategory)(-2006131),
-            (BuiltInCategory)(-2006132),
-            (BuiltInCategory)(-2001263),
+            BuiltInCategory.OST_AbutmentFoundations,
+            BuiltInCategory.OST_AbutmentPiles,
+            BuiltInCategory.OST_AbutmentWalls,
+            BuiltInCategory.OST_ApproachSlabs,
+            BuiltInCategory.OST_AreaRein,
+            BuiltInCategory.OST_AudioVisualDevices,
+            BuiltInCategory.OST_BridgeAbutments,
+            BuiltInCategory.OST_BridgeArches,
+            BuiltInCategory.OST_BridgeBearings,
+            BuiltInCategory.OST_BridgeCables,
+            BuiltInCategory.OST_BridgeDecks,
+            BuiltInCategory.OST_BridgeFoundations,
+            BuiltInCategory.OST_BridgeFraming,
+            BuiltInCategory.OST_BridgeFramingCrossBracing,
+            BuiltInCategory.OST_BridgeFramingDiaphragms,
+            BuiltInCategory.OST_BridgeFramingTrusses,
+            BuiltInCategory.OST_BridgeGirders,
+            BuiltInCategory.OST_BridgePiers,
+            BuiltInCategory.OST_BridgeTowers,
+            BuiltInCategory.OST_BuildingPad,
             BuiltInCategory.OST_CableTray,
             BuiltInCategory.OST_CableTrayFitting,
             BuiltInCategory.OST_Casework,
@@ -392,8 +392,8 @@ namespace XZone
             BuiltInCategory.OST_CommunicationDevices,
             BuiltInCategory.OST_Conduit,
             BuiltInCategory.OST_ConduitFitting,
-            (BuiltInCategory)(-2000181),
-            (BuiltInCategory)(-2009060),
+            BuiltInCategory.OST_Cornices,
+            BuiltInCategory.OST_Coupler,
             BuiltInCategory.OST_CurtaSystem,
             BuiltInCategory.OST_CurtainWallMullions,
             BuiltInCategory.OST_CurtainWallPanels,
@@ -406,113 +406,113 @@ namespace XZone
             BuiltInCategory.OST_DuctSystem,
             BuiltInCategory.OST_DuctInsulations,
             BuiltInCategory.OST_DuctTerminal,
-            (BuiltInCategory)(-2001392),
+            BuiltInCategory.OST_EdgeSlab,
             BuiltInCategory.OST_ElectricalCircuit,
             BuiltInCategory.OST_ElectricalEquipment,
             BuiltInCategory.OST_ElectricalFixtures,
-            (BuiltInCategory)(-2001026),
+            BuiltInCategory.OST_ElectricalPowerSource,
             BuiltInCategory.OST_Entourage,
-            (BuiltInCategory)(-2006271),
-            (BuiltInCategory)(-2009017),
-            (BuiltInCategory)(-2009016),
-            (BuiltInCategory)(-2009027),
-            (BuiltInCategory)(-2008212),
-            (BuiltInCategory)(-2008193),
-            (BuiltInCategory)(-2008198),
-            (BuiltInCategory)(-2008220),
-            (BuiltInCategory)(-2008203),
-            (BuiltInCategory)(-2008208),
-            (BuiltInCategory)(-2008221),
-            (BuiltInCategory)(-2001390),
+            BuiltInCategory.OST_ExpansionJoints,
+            BuiltInCategory.OST_FabricAreas,
+            BuiltInCategory.OST_FabricReinforcement,
+            BuiltInCategory.OST_FabricReinforcementWire,
+            BuiltInCategory.OST_FabricationContainment,
+            BuiltInCategory.OST_FabricationDuctwork,
+            BuiltInCategory.OST_FabricationDuctworkInsulation,
+            BuiltInCategory.OST_FabricationDuctworkLining,
+            BuiltInCategory.OST_FabricationHangers,
+            BuiltInCategory.OST_FabricationPipework,
+            BuiltInCategory.OST_FabricationPipeworkInsulation,
+            BuiltInCategory.OST_Fascia,
             BuiltInCategory.OST_FireAlarmDevices,
-            (BuiltInCategory)(-2001049),
+            BuiltInCategory.OST_FireProtection,
             BuiltInCategory.OST_FlexDuctCurves,
             BuiltInCategory.OST_FlexPipeCurves,
             BuiltInCategory.OST_Floors,
-            (BuiltInCategory)(-2001043),
+            BuiltInCategory.OST_FoodServiceEquipment,
             BuiltInCategory.OST_Furniture,
             BuiltInCategory.OST_FurnitureSystems,
             BuiltInCategory.OST_GenericModel,
-            (BuiltInCategory)(-2001391),
-            (BuiltInCategory)(-2001036),
+            BuiltInCategory.OST_Gutter,
+            BuiltInCategory.OST_Hardscape,
             BuiltInCategory.OST_LightingDevices,
             BuiltInCategory.OST_LightingFixtures,
-            (BuiltInCategory)(-2001008),
-            (BuiltInCategory)(-2001021),
-            (BuiltInCategory)(-2001023),
-            (BuiltInCategory)(-2001009),
-            (BuiltInCategory)(-2003413),
-            (BuiltInCategory)(-2003403),
-            (BuiltInCategory)(-2003415),
-            (BuiltInCategory)(-2003412),
-            (BuiltInCategory)(-2003416),
-            (BuiltInCategory)(-2003411),
+            BuiltInCategory.OST_MEPAnalyticalAirLoop,
+            BuiltInCategory.OST_MEPAnalyticalBus,
+            BuiltInCategory.OST_MEPAnalyticalTransferSwitch,
+            BuiltInCategory.OST_MEPAnalyticalWaterLoop,
+            BuiltInCategory.OST_MassExteriorWall,
+            BuiltInCategory.OST_MassFloor,
+            BuiltInCategory.OST_MassGlazing,
+            BuiltInCategory.OST_MassInteriorWall,
+            BuiltInCategory.OST_MassSkylights,
+            BuiltInCategory.OST_MassZone,
             BuiltInCategory.OST_MechanicalEquipment,
-            (BuiltInCategory)(-2000985),
-            (BuiltInCategory)(-2001046),
+            BuiltInCategory.OST_MechanicalEquipmentSet,
+            BuiltInCategory.OST_MedicalEquipment,
             BuiltInCategory.OST_NurseCallDevices,
             BuiltInCategory.OST_Parking,
             BuiltInCategory.OST_Parts,
-            (BuiltInCategory)(-2009009),
-            (BuiltInCategory)(-2006219),
-            (BuiltInCategory)(-2006221),
-            (BuiltInCategory)(-2006225),
-            (BuiltInCategory)(-2006229),
+            BuiltInCategory.OST_PathRein,
+            BuiltInCategory.OST_PierCaps,
+            BuiltInCategory.OST_PierColumns,
+            BuiltInCategory.OST_PierPiles,
+            BuiltInCategory.OST_PierWalls,
             BuiltInCategory.OST_PipeAccessory,
             BuiltInCategory.OST_PipeCurves,
             BuiltInCategory.OST_PipeFitting,
             BuiltInCategory.OST_PipingSystem,
             BuiltInCategory.OST_PipeInsulations,
-            (BuiltInCategory)(-2008160),
-            (BuiltInCategory)(-2008161),
+            BuiltInCategory.OST_PlaceHolderDucts,
+            BuiltInCategory.OST_PlaceHolderPipes,
             BuiltInCategory.OST_Planting,
             BuiltInCategory.OST_PlumbingFixtures,
-            (BuiltInCategory)(-2000947),
-            (BuiltInCategory)(-2000948),
-            (BuiltInCategory)(-2000949),
-            (BuiltInCategory)(-2000946),
+            BuiltInCategory.OST_RailingHandRail,
+            BuiltInCategory.OST_RailingSupport,
+            BuiltInCategory.OST_RailingTermination,
+            BuiltInCategory.OST_RailingTopRail,
             BuiltInCategory.OST_Ramps,
             BuiltInCategory.OST_Rebar,
-            (BuiltInCategory)(-2001220),
-            (BuiltInCategory)(-2001393),
+            BuiltInCategory.OST_Roads,
+            BuiltInCategory.OST_RoofSoffit,
             BuiltInCategory.OST_Roofs,
             BuiltInCategory.OST_SecurityDevices,
-            (BuiltInCategory)(-2001058),
+            BuiltInCategory.OST_Signage,
             BuiltInCategory.OST_Site,
             BuiltInCategory.OST_SpecialityEquipment,
             BuiltInCategory.OST_Sprinklers,
             BuiltInCategory.OST_Stairs,
-            (BuiltInCategory)(-2000920),
+            BuiltInCategory.OST_StairsLandings,
             BuiltInCategory.OST_StairsRailing,
-            (BuiltInCategory)(-2000919),
-            (BuiltInCategory)(-2009039),
-            (BuiltInCategory)(-2009041),
-            (BuiltInCategory)(-2009045),
-            (BuiltInCategory)(-2009047),
-            (BuiltInCategory)(-2009042),
-            (BuiltInCategory)(-2009038),
-            (BuiltInCategory)(-2009044),
-            (BuiltInCategory)(-2009046),
-            (BuiltInCategory)(-2009030),
+            BuiltInCategory.OST_StairsRuns,
+            BuiltInCategory.OST_StructConnectionAnchors,
+            BuiltInCategory.OST_StructConnectionBolts,
+            BuiltInCategory.OST_StructConnectionHoles,
+            BuiltInCategory.OST_StructConnectionModifiers,
+            BuiltInCategory.OST_StructConnectionOthers,
+            BuiltInCategory.OST_StructConnectionPlates,
+            BuiltInCategory.OST_StructConnectionShearStuds,
+            BuiltInCategory.OST_StructConnectionWelds,
+            BuiltInCategory.OST_StructConnections,
             BuiltInCategory.OST_StructuralColumns,
             BuiltInCategory.OST_StructuralFoundation,
             BuiltInCategory.OST_StructuralFraming,
             BuiltInCategory.OST_StructuralFramingSystem,
             BuiltInCategory.OST_StructuralStiffener,
-            (BuiltInCategory)(-2006274),
+            BuiltInCategory.OST_StructuralTendons,
             BuiltInCategory.OST_StructuralTruss,
-            (BuiltInCategory)(-2008101),
+            BuiltInCategory.OST_SwitchSystem,
             BuiltInCategory.OST_TelephoneDevices,
-            (BuiltInCategory)(-2001039),
+            BuiltInCategory.OST_TemporaryStructure,
             BuiltInCategory.OST_Topography,
-            (BuiltInCategory)(-2001052),
-            (BuiltInCategory)(-2006263),
-            (BuiltInCategory)(-2006265),
-            (BuiltInCategory)(-2006261),
+            BuiltInCategory.OST_VerticalCirculation,
+            BuiltInCategory.OST_VibrationDampers,
+            BuiltInCategory.OST_VibrationIsolators,
+            BuiltInCategory.OST_VibrationManagement,
             BuiltInCategory.OST_Walls,
             BuiltInCategory.OST_Windows,
             BuiltInCategory.OST_Wire,
-            (BuiltInCategory)(-2001010),
+            BuiltInCategory.OST_ZoneEquipment,
         };
 
         private static string illegalChars = "\\:{}[]|;<>?`~";
@@ -561,7 +561,7 @@ namespace XZone
         {
             rooms = new List<Element>();
 
-            bic = (BuiltInCategory)(-1L);
+            bic = BuiltInCategory.INVALID;
 
             ICollection<ElementId> ids = uidoc.Selection.GetElementIds();
             if (!ids.Any())
@@ -569,7 +569,7 @@ namespace XZone
                 return false;
             }
 
-            var pickBic = (BuiltInCategory)(-1L);
+            var pickBic = BuiltInCategory.INVALID;
 
             foreach (ElementId eid in ids)
             {
@@ -589,7 +589,7 @@ namespace XZone
                 }
             }
 
-            if ((int)pickBic == -1)
+            if (pickBic == BuiltInCategory.INVALID)
             {
                 return false;
             }
@@ -612,7 +612,7 @@ namespace XZone
                 return false;
             }
 
-            BuiltInCategory pickBic = (BuiltInCategory)(-1L);
+            BuiltInCategory pickBic = BuiltInCategory.INVALID;
 
             foreach (ElementId eid in ids)
             {
@@ -632,7 +632,7 @@ namespace XZone
                 }
             }
 
-            if ((int)pickBic == -1)
+            if (pickBic == BuiltInCategory.INVALID)
             {
                 return false;
             }
@@ -939,7 +939,7 @@ namespace XZone
             Parameter pBrowserSort = elem.get_Parameter(defBrowserSort);
 
             //有可能会有写保护。加判断
-            if (pBrowserSort == null || pBrowserSort.Id == new ElementId((BuiltInParameter)(-1007401)))
+            if (pBrowserSort == null || pBrowserSort.Id == new ElementId(BuiltInParameter.SHEET_NUMBER))
                 return false;
 
             return pBrowserSort.Set(BrowserSort);

@@ -30,9 +30,7 @@ namespace XZone
                 {"Remove Visual",typeof(CmdRemoveVisualZones)}
             };
             var visualizeBtn = XUtils.AddPullDownButtons(ribbonPanel, items, "Visualize", null, "");
-            var icon = zoneIcon;
-            RibbonButton rb2 = (RibbonButton)visualizeBtn;
-            rb2.LargeImage = icon;
+            visualizeBtn.LargeImage = zoneIcon;
 
             XUtils.AddPushButton(ribbonPanel, typeof(CmdElementFilters), out pb, "Filters", filterIcon, "Create Element Filters");
             return Result.Succeeded;

@@ -26,8 +26,7 @@ public class CmdFreeformSolids : IExternalCommand
 			Options options = new Options();
 			options.ComputeReferences = true;
 			options.DetailLevel = ViewDetailLevel.Fine;
-			Element element = item;
-			GeometryElement geometryElement = element.get_Geometry(options);
+			GeometryElement geometryElement = item.get_Geometry(options);
 			foreach (GeometryObject geometryObject in geometryElement)
 			{
 				if (geometryObject is GeometryInstance geometryInstance)

@@ -143,7 +143,7 @@ namespace XZone
         {
 
             IList<IList<BoundarySegment>> bSegments = new List<IList<BoundarySegment>>();
-            boundaries = (IList<CurveLoop>)new List<CurveLoop>();
+            boundaries = new List<CurveLoop>();
             try
             {
                 bSegments = spatialElement.GetBoundarySegments(options);
@@ -364,7 +364,7 @@ namespace XZone
         {
 
             IList<IList<BoundarySegment>> bSegments = new List<IList<BoundarySegment>>();
-            boundaries = (IList<CurveLoop>)new List<CurveLoop>();
+            boundaries = new List<CurveLoop>();
             try
             {
                 bSegments = spatialElement.GetBoundarySegments(options);

@@ -51,7 +51,6 @@ namespace XZone
             while (iter.MoveNext())
             {
                 InternalDefinition pDef = iter.Key as InternalDefinition;
-                var currentBinding = iter.Current;
                 allParameterCachesInProject.Add(new ParameterCache(doc, pDef));
             }
 
@@ -346,7 +345,7 @@ namespace XZone
         public ParameterCache(Document doc, InternalDefinition intDef)
         {
             Name = intDef.Name;
-            Definition = intDef as Definition;
+            Definition = intDef;
             TypeId = LabelUtils.GetLabelForSpec(intDef.GetDataType());
             if (intDef.Id.Value < 0) return;
 

@@ -113,9 +113,9 @@ namespace ZoneApp
 
             LevelUtil = new LevelUtil(ZoneDoc, ZoneCategory);
 
-            if ((long)ZoneCategory == (long)BuiltInCategory.OST_Levels)
+            if (ZoneCategory == BuiltInCategory.OST_Levels)
             {
-                LevelUtil.Levels = ZoneElements.Select(t => t).Cast<Level>().OrderBy(t => t.ProjectElevation).ToList();
+                LevelUtil.Levels = ZoneElements.Cast<Level>().OrderBy(t => t.ProjectElevation).ToList();
 
                 // make sure we have a suitable 3D view for Level geometry
                 if (!GetValid3DView(ZoneDoc, LevelUtil.Levels, out View3D view))
@@ -664,9 +664,9 @@ namespace ZoneApp
 
             LevelUtil = new LevelUtil(ZoneDoc, ZoneCategory);
 
-            if ((long)ZoneCategory == (long)BuiltInCategory.OST_Levels)
+            if (ZoneCategory == BuiltInCategory.OST_Levels)
             {
-                LevelUtil.Levels = ZoneElements.Select(t => t).Cast<Level>().OrderBy(t => t.ProjectElevation).ToList();
+                LevelUtil.Levels = ZoneElements.Cast<Level>().OrderBy(t => t.ProjectElevation).ToList();
 
                 // make sure we have a suitable 3D view for Level geometry
                 if (!GetValid3DView(ZoneDoc, LevelUtil.Levels, out View3D view))
@@ -795,7 +795,7 @@ namespace ZoneApp
             if (string.IsNullOrEmpty(value)) { value = "X"; }
             const string temp = "VisualZone ";
 
-            directShape = DirectShape.CreateElement(doc, new ElementId(categoryId.Value));
+            directShape = DirectShape.CreateElement(doc, categoryId);
             directShape.Name = temp + value;
 
             try { directShape.SetShape(new Autodesk.Revit.DB.GeometryObject[] { solid }); return true; }

@@ -1387,11 +1387,11 @@ namespace XZone
         public static Autodesk.Revit.UI.RibbonPanel GetOrCreateRibbonPanel(UIControlledApplication uiapp)
         {
             Autodesk.Revit.UI.RibbonPanel panel = uiapp.GetRibbonPanels()
-                .Where(t => t.Name == zalnoRelName).FirstOrDefault();
+                .Where(t => t.Name == defaultPanelName).FirstOrDefault();
 
             if (null == panel)
             {
-                panel = uiapp.CreateRibbonPanel(zalnoRelName);
+                panel = uiapp.CreateRibbonPanel(defaultPanelName);
             }
 
             return panel;
@@ -1434,7 +1434,7 @@ namespace XZone
             return false;
         }
 
-        private static readonly string zalnoRelName = "[X]LAB";
+        private static readonly string defaultPanelName = "[X]LAB";
         
         #region
 

@@ -156,14 +156,14 @@ namespace ZoneApp
                 ElemLogicFilter = elemFilter.GetElementFilter() as ElementLogicalFilter;
 
 
-                ICollection<ElementId> cookie = elemFilter.GetCategories();
-                if (cookie == null || cookie.Count == 0)
+                ICollection<ElementId> categoryIds = elemFilter.GetCategories();
+                if (categoryIds == null || categoryIds.Count == 0)
                 {
                     this.Notify($"No valid categories defined in filter");
                     return false;
                 }
 
-                CategoryTargetFilter = new ElementMulticategoryFilter(cookie);
+                CategoryTargetFilter = new ElementMulticategoryFilter(categoryIds);
 
                 AllElemsInFilter = new FilteredElementCollector(ElemDoc)
                     .WhereElementIsNotElementType()
@@ -379,11 +379,11 @@ namespace ZoneApp
             LinkedElementFilterUtil lef = new LinkedElementFilterUtil(ElemDoc, ZoneDoc);
 
             ElementMulticategoryFilter categoryFilter = null;
-            if (zonesources is ParameterFilterElement elemFilter1)
+            if (zonesources is ParameterFilterElement parameterFilter)
             {
-                ids = elemFilter1.GetCategories();
+                ids = parameterFilter.GetCategories();
 
-                ElementFilter elFilter = elemFilter1.GetElementFilter();
+                ElementFilter elFilter = parameterFilter.GetElementFilter();
 
                 if (rli == null)
                 {
@@ -793,10 +793,10 @@ namespace ZoneApp
         {
             directShape = null;
             if (string.IsNullOrEmpty(value)) { value = "X"; }
-            const string temp = "VisualZone ";
+            const string namePrefix = "VisualZone ";
 
             directShape = DirectShape.CreateElement(doc, categoryId);
-            directShape.Name = temp + value;
+            directShape.Name = namePrefix + value;
 
             try { directShape.SetShape(new Autodesk.Revit.DB.GeometryObject[] { solid }); return true; }
             catch { doc.Delete(directShape.Id); directShape = null; }
@@ -1074,11 +1074,11 @@ namespace ZoneApp
                     bBox.Min = min;
                     bBox.Max = max;
 
-                    Transform tesTransform = Transform.CreateTranslation(new XYZ(0, 0, -UnitUtils.ConvertToInternalUnits(100, UnitTypeId.Millimeters)));
+                    Transform moveDown = Transform.CreateTranslation(new XYZ(0, 0, -UnitUtils.ConvertToInternalUnits(100, UnitTypeId.Millimeters)));
 
                     for (int c = 0; c < curveLoops.Count; c++)
                     {
-                        curveLoops.ElementAt(c).Transform(tesTransform);
+                        curveLoops.ElementAt(c).Transform(moveDown);
                     }
                 }
 
@@ -1114,17 +1114,16 @@ namespace ZoneApp
 
             if (bb != null)
             {
-                double zoneelevation = zoneElev;
-                double BBox = bb.Min.Z;
-                if (XUtils.IsZero(BBox)) { BBox = 0; }
+                double bottom = bb.Min.Z;
+                if (XUtils.IsZero(bottom)) { bottom = 0; }
 
-                double dif = BBox - zoneelevation;
+                double dif = bottom - zoneElev;
 
-                Transform TES = Transform.CreateTranslation(new XYZ(0, 0, dif));
+                Transform toBottom = Transform.CreateTranslation(new XYZ(0, 0, dif));
 
                 for (int i = 0; i < loops.Count; i++)
                 {
-                    loops.ElementAt(i).Transform(TES);
+                    loops.ElementAt(i).Transform(toBottom);
                 }
                 zoneElev = loops.ElementAt(0).Center().Z;
             }
@@ -1168,18 +1167,18 @@ namespace ZoneApp
                 .OfClass(typeof(Autodesk.Revit.DB.View3D))
                 .Cast<Autodesk.Revit.DB.View3D>();
 
-            List<Autodesk.Revit.DB.View3D> invalidViews = new List<View3D>();
+            List<Autodesk.Revit.DB.View3D> validViews = new List<View3D>();
 
             foreach (View3D view3d in views)
             {
                 if (IsInvalidView(view3d)) { continue; }
 
-                invalidViews.Add(view3d);
+                validViews.Add(view3d);
             }
 
-            if (!invalidViews.Any()) { return false; }
+            if (!validViews.Any()) { return false; }
 
-            foreach (View3D view in invalidViews)
+            foreach (View3D view in validViews)
             {
                 if (!levels.Where(t => t.IsHidden(view)).Any())
                 {

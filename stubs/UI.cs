@@ -26,13 +26,6 @@ namespace Autodesk.Revit.DB
     }
 }
 
-namespace Autodesk.Revit.UI.Events
-{
-    public class DialogBoxShowingEventArgs : EventArgs
-    {
-    }
-}
-
 namespace Autodesk.Revit.UI.Selection
 {
     public enum ObjectType { Element = 1 }

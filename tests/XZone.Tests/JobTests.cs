@@ -11,7 +11,7 @@ using static XZone.Tests.Models;
 
 namespace XZone.Tests
 {
-    // One test per job of GAPS.md (J2..J10), each through the command class as Revit runs it.
+    // One test per job, each through the command class as Revit runs it.
     public class JobTests
     {
         const double Mm = 1 / 304.8;
@@ -21,7 +21,7 @@ namespace XZone.Tests
             + Desk(20, 1000, 1000) + Desk(21, 6000, 1000) + Desk(22, 12000, 1000);
 
         [Fact]
-        public void J2_Zones_DialogThenValuesCopiedToElementsInZones()
+        public void Zones_DialogThenValuesCopiedToElementsInZones()
         {
             Document doc = Open(TwoRooms);
             // a read-only read of a model with no settings yet finds none and writes nothing
@@ -48,7 +48,7 @@ namespace XZone.Tests
         }
 
         [Fact]
-        public void J3_CreateVisual_OneMassPerZone()
+        public void CreateVisual_OneMassPerZone()
         {
             Document doc = Open(TwoRooms);
 
@@ -66,7 +66,7 @@ namespace XZone.Tests
         }
 
         [Fact]
-        public void J4_RemoveVisual_DeletesOnlyVisualZones()
+        public void RemoveVisual_DeletesOnlyVisualZones()
         {
             Document doc = Open("<Element id=\"50\" class=\"DirectShape\" category=\"OST_Mass\" name=\"VisualZone A\" min=\"0,0,0\" max=\"10,10,10\"/>"
                 + "<Element id=\"51\" class=\"DirectShape\" category=\"OST_Mass\" name=\"Other\" min=\"0,0,0\" max=\"10,10,10\"/>");
@@ -80,7 +80,7 @@ namespace XZone.Tests
         }
 
         [Fact]
-        public void J5_Filters_NamedFilterWithCheckedCategories_NothingWithoutName()
+        public void Filters_NamedFilterWithCheckedCategories_NothingWithoutName()
         {
             Document doc = Open(Level0);
             string name = "";
@@ -103,7 +103,7 @@ namespace XZone.Tests
         }
 
         [Fact]
-        public void J6_Offset_FilledRegionIsRoomBoundaryOffsetByDialogValue()
+        public void Offset_FilledRegionIsRoomBoundaryOffsetByDialogValue()
         {
             // a room around a shaft
             Document doc = Open(Level0 + Room(10, "", Square(0, 0, 4000, 3000) + Square(1000, 1000, 2000, 2000)) + "<Selection ids=\"10\"/>");
@@ -118,7 +118,7 @@ namespace XZone.Tests
         }
 
         [Fact]
-        public void J7_PointInPoly_InsideOnEdgeOutside()
+        public void PointInPoly_InsideOnEdgeOutside()
         {
             Document doc = Open(Level0 + Room(10, "", Square(0, 0, 4000, 4000)) + "<Selection ids=\"10\"/>");
 
@@ -130,7 +130,7 @@ namespace XZone.Tests
         }
 
         [Fact]
-        public void J8_RemoveDuplicateParameters_ValueMovesToFileParameter_EmptyDuplicateDeleted()
+        public void RemoveDuplicateParameters_ValueMovesToFileParameter_EmptyDuplicateDeleted()
         {
             const string file = "11111111-1111-1111-1111-111111111111", other = "22222222-2222-2222-2222-222222222222";
             Document doc = Open("<SharedParameterFile name=\"shared.txt\"><Group name=\"Zones\"><Definition name=\"Zone Name\" guid=\"" + file + "\" type=\"Text\"/></Group></SharedParameterFile>"
@@ -156,7 +156,7 @@ namespace XZone.Tests
         }
 
         [Fact]
-        public void J9_CompoundElevations_AllFourInMillimetres()
+        public void CompoundElevations_AllFourInMillimetres()
         {
             string floor = "<Level id=\"1\" name=\"L3\" elevation=\"3000\"/><FloorType id=\"50\" name=\"Floor 300\"><Layer width=\"50\"/><Layer width=\"200\" core=\"true\"/><Layer width=\"50\"/></FloorType>"
                 + "<Element id=\"60\" category=\"OST_Floors\" class=\"Floor\" type=\"50\" level=\"1\">" + Square(0, 0, 5000, 5000) + "</Element>";
@@ -170,7 +170,7 @@ namespace XZone.Tests
         }
 
         [Fact]
-        public void J10_FreeformSolids_ChangesNothing()
+        public void FreeformSolids_ChangesNothing()
         {
             Document doc = Open(Level0 + Desk(20, 1000, 1000) + Desk(21, 3000, 1000));
             string before = Path.GetTempFileName(), after = Path.GetTempFileName();

@@ -7,7 +7,7 @@ using static XZone.Tests.Models;
 
 namespace XZone.Tests
 {
-    // The rules of SpatialDivisionCalculatorNew (J2), driven directly with runSilent.
+    // The rules of SpatialDivisionCalculatorNew (the Zones job), driven directly with runSilent.
     public class ZoneRuleTests
     {
         static ZoneStorageEx Settings(int iterations = 1, double offsetMm = 0, ZoneHeight height = ZoneHeight.IsSpatialElementHeight, long link = -1) => new ZoneStorageEx

@@ -19,7 +19,7 @@ public class CmdFreeformSolids : IExternalCommand
 		List<FamilyInstance> list = new FilteredElementCollector(commandData.Application.ActiveUIDocument.Document).WhereElementIsNotElementType().OfCategoryId(new ElementId(BuiltInCategory.OST_Furniture))
 			.OfClass(typeof(FamilyInstance))
 			.Cast<FamilyInstance>()
-			.Where((FamilyInstance t) => t.GetGeometryObjectFromReference(new Reference(t)) is Solid)
+			.Where(t => t.GetGeometryObjectFromReference(new Reference(t)) is Solid)
 			.ToList();
 		foreach (FamilyInstance item in list)
 		{

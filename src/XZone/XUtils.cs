@@ -1284,24 +1284,24 @@ namespace XZone
 
         public static string SplitOnFirstCapital(string inputString)
         {
-            string str1 = "";
-            string str2 = "";
+            string firstLine = "";
+            string secondLine = "";
             bool toSecondString = false;
-            for (int index = 0; index < inputString.Count<char>(); ++index)
+            for (int index = 0; index < inputString.Length; ++index)
             {
                 if (toSecondString)
-                    str2 += inputString[index].ToString();
+                    secondLine += inputString[index].ToString();
                 else if (index < 3 || !char.IsUpper(inputString[index]))
                 {
-                    str1 += inputString[index].ToString();
+                    firstLine += inputString[index].ToString();
                 }
                 else
                 {
-                    str2 += inputString[index].ToString();
+                    secondLine += inputString[index].ToString();
                     toSecondString = true;
                 }
             }
-            return str1 + "\n" + str2;
+            return firstLine + "\n" + secondLine;
         }
         public static bool ElementIsAvailable(Element element, out string owner)
         {

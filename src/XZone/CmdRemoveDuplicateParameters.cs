@@ -79,7 +79,8 @@ namespace XZone
                 var paramsToDelete = duplicate_parameter_hasValue.Where(s => s.Value == 0).Select(s => s.Key).ToList();
                 // values on types and on the elements left out above count too
                 var allElements = new FilteredElementCollector(doc).WhereElementIsElementType().Concat(new FilteredElementCollector(doc).WhereElementIsNotElementType()).ToList();
-                paramsToDelete = paramsToDelete.Where(id => !allElements.Any(el => el.Parameters.Cast<Parameter>().Any(p => p.Id == id && XUtils.GetParameterValue2(doc, p, doc.GetWorksetTable(), out _)))).ToList();
+                var worksetTable = doc.GetWorksetTable();
+                paramsToDelete = paramsToDelete.Where(id => !allElements.Any(el => el.Parameters.Cast<Parameter>().Any(p => p.Id == id && XUtils.GetParameterValue2(doc, p, worksetTable, out _)))).ToList();
 
                 paramsToDelete = paramsToDelete.Distinct().ToList();
                 numberOfDuplicateParams = paramsToDelete.Count.ToString();
